@@ -1,0 +1,23 @@
+using System;
+using System.Globalization;
+using Xamarin.Forms;
+
+namespace RemoteApp.Forms.Views
+{
+	public class InvertBoolConverter: IValueConverter
+	{
+
+		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+		{
+			// Assumes a non-null bool; a null or any other type throws on the unboxing cast.
+			return !(bool)value;
+		}
+
+		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+		{
+			// Passes the value back unchanged rather than inverting it again.
+			return value;
+		}
+
+	}
+}
