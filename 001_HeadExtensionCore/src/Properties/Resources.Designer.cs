@@ -214,7 +214,7 @@ namespace HeadExtension.Core.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Failed to change to.
+        ///   Looks up a localized string similar to Failed to change to {0}.
         /// </summary>
         public static string FailedToChangeTo {
             get {

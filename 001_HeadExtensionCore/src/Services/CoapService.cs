@@ -1,7 +1,6 @@
 using CoAP;
 using CoAP.Log;
 using CoAP.Net;
-using CoAP.Util;
 using HeadExtension.Core.Messages;
 using HeadExtension.Core.Protobuf;
 using HeadExtension.Core.Services.CallMessages;
@@ -414,8 +413,8 @@ namespace HeadExtension.Core.Services
                 _logger.Debug("Raising Invite");
                 var invite = new CallMessages.Invite
                 {
-                    DestinationAddress = new CallMessages.Address(sessionInfo.To?.Label, sessionInfo.To?.Uris, sessionInfo.To?.Reach == Reach.Unicast ? IdentType.Unicast : IdentType.Multicast),
-                    SourceAddress = new CallMessages.Address(sessionInfo.From?.Label, sessionInfo.From?.Uris, sessionInfo.From?.Reach == Reach.Unicast ? IdentType.Unicast : IdentType.Multicast),
+                    DestinationAddress = new CallMessages.Address(sessionInfo.To?.Label, sessionInfo.To?.Uris, sessionInfo.To?.Reach == Reach.Unicast ? IdentType.Individual : IdentType.Group),
+                    SourceAddress = new CallMessages.Address(sessionInfo.From?.Label, sessionInfo.From?.Uris, sessionInfo.From?.Reach == Reach.Unicast ? IdentType.Individual : IdentType.Group),
                     OriginatedLocally = sessionInfo.OriginatedLocally,
                     NeedsAccepting = sessionInfo.Status == 180
                 };

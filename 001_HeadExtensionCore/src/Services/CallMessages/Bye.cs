@@ -1,0 +1,9 @@
+namespace HeadExtension.Core.Services.CallMessages
+{
+    /// <summary>
+    /// Leaves the current call.
+    /// </summary>
+    public class Bye : Message
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace HeadExtension.Core.Services.CallMessages
+{
+    public enum TalkType
+    {
+        Start,
+        End
+    }
+}

@@ -1,0 +1,7 @@
+namespace HeadExtension.Core.Services
+{
+    public interface IAppInfoService
+    {
+        string Version { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace HeadExtension.Core.Services
+{
+    public interface IDateTimeService
+    {
+        DateTime UtcNow { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace HeadExtension.Core.Services
+{
+    public interface IDelayService
+    {
+        Task Delay(int milliseconds);
+    }
+}
