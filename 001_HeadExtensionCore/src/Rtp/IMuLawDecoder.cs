@@ -1,0 +1,7 @@
+namespace HeadExtension.Core.Rtp
+{
+    public interface IMuLawDecoder
+    {
+        short MuLawToLinearSample(byte sample);
+    }
+}

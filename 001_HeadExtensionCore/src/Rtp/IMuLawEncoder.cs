@@ -1,0 +1,7 @@
+namespace HeadExtension.Core.Rtp
+{
+    public interface IMuLawEncoder
+    {
+        byte LinearToMuLawSample(short sample);
+    }
+}

@@ -1,0 +1,15 @@
+using System.Threading.Tasks;
+
+namespace HeadExtension.Core.Rtp
+{
+    public interface IRtpReceiver
+    {
+        Task Start(int port);
+
+        void Stop();
+
+        void Mute();
+
+        void Unmute();
+    }
+}

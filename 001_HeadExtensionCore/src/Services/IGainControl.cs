@@ -1,0 +1,7 @@
+namespace HeadExtension.Core.Services
+{
+    public interface IGainControl
+    {
+        void ApplyInPlace(short[] data);
+    }
+}

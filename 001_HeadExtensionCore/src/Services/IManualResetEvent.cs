@@ -1,0 +1,15 @@
+using System;
+
+namespace HeadExtension.Core.Services
+{
+    public interface IManualResetEvent : IDisposable
+    {
+        void Reset();
+
+        void Set();
+
+        void Wait();
+
+        bool Wait(int milliseconds);
+    }
+}
