@@ -28,9 +28,9 @@ namespace RemoteApp.Forms
             // The root page is registered before the modal factories so that later modal
             // navigation has a page to present over.
             _navigationService.RegisterRootPage(MainPage);
-            _navigationService.RegisterModal(ViewId.INDIVIDUAL_CALL_VIEW, () => Injection.Resolve<IndividualCallPage>());
-            _navigationService.RegisterModal(ViewId.INCOMING_CALL_VIEW, () => Injection.Resolve<CallNotificationView>());
-            _navigationService.RegisterModal(ViewId.EMERGENCY_CALL_VIEW, () => Injection.Resolve<EmergencyCallPage>());
+            _navigationService.RegisterModal(ViewId.IndividualCallView, () => Injection.Resolve<IndividualCallPage>());
+            _navigationService.RegisterModal(ViewId.CallNotificationView, () => Injection.Resolve<CallNotificationView>());
+            _navigationService.RegisterModal(ViewId.EmergencyView, () => Injection.Resolve<EmergencyCallPage>());
         }
 
         /// <summary>
@@ -43,19 +43,19 @@ namespace RemoteApp.Forms
             // an incoming call; only when none applies is the conversation list shown.
             if (pttClient.EmergencyCallInProgress)
             {
-                await _navigationService.NavigateModal(ViewId.EMERGENCY_CALL_VIEW);
+                await _navigationService.NavigateModal(ViewId.EmergencyView);
             }
             else if (pttClient.IndivdualCallInProgress)
             {
-                await _navigationService.NavigateModal(ViewId.INDIVIDUAL_CALL_VIEW);
+                await _navigationService.NavigateModal(ViewId.IndividualCallView);
             }
-            else if (pttClient.CallState == CallState.Call_Incoming)
+            else if (pttClient.CallState == CallState.IncomingNeedsAnswering)
             {
-                await _navigationService.NavigateModal(ViewId.INCOMING_CALL_VIEW);
+                await _navigationService.NavigateModal(ViewId.CallNotificationView);
             }
             else
             {
-                await _navigationService.Navigate(ViewId.CONVERSATIONS_VIEW);
+                await _navigationService.Navigate(ViewId.PttView);
             }
         }
 

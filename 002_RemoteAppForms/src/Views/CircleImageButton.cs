@@ -1,8 +1,6 @@
 using System;
 using System.Windows.Input;
-using RemoteApp.Forms.Properties;
 using RemoteApp.Forms.Services;
-using RemoteApp.Forms.Services.DiagnosticCollector;
 using RemoteApp.Forms.Views.TouchTracking;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;

@@ -36,6 +36,12 @@ namespace RemoteApp.Forms.Views
             }
         }
 
+        protected override async void OnAppearing()
+        {
+            base.OnAppearing();
+            await _emergencyViewModel.Start();
+        }
+
         protected override void OnDisappearing()
         {
             // Releases the call whenever the page leaves the screen, including being covered by

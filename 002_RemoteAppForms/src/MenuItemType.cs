@@ -1,0 +1,10 @@
+namespace RemoteApp.Forms
+{
+    public enum MenuItemType
+    {
+        PushToTalk,
+        Settings,
+        Help,
+        About
+    }
+}

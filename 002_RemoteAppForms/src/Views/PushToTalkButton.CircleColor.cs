@@ -1,0 +1,9 @@
+using Xamarin.Forms;
+
+namespace RemoteApp.Forms.Views
+{
+	public partial class PushToTalkButton
+	{
+		private Color _circleColor;
+	}
+}

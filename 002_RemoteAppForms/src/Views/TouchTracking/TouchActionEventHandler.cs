@@ -1,0 +1,4 @@
+namespace RemoteApp.Forms.Views.TouchTracking
+{
+    public delegate void TouchActionEventHandler(object sender, TouchActionEventArgs args);
+}

@@ -1,0 +1,9 @@
+namespace RemoteApp.Forms.Views.TouchTracking
+{
+    public enum TouchActionType
+    {
+        Pressed,
+        Moved,
+        Released
+    }
+}
