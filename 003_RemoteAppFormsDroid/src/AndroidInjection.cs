@@ -26,9 +26,9 @@ namespace RemoteApp.Forms.Droid {
         private static Logger CreateLogger(ILogService logService) {
             var logFilePath = Path.Combine(logService.GetLogFolder(), "log.txt");
 
-            // Log files roll daily, the newest 31 are kept and each is capped at 1,024,000 bytes;
-            // shared: true lets other processes write the same file. Debug is the minimum level
-            // for both the file and the Android log.
+            // Log files roll daily, the newest 31 are kept and each is capped at 1,024,000 bytes.
+            // The file is not shared, because the sink refuses lifecycle hooks on shared files.
+            // Debug is the minimum level for both the file and the Android log.
             return new LoggerConfiguration()
                 .Enrich.FromLogContext()
                 .WriteTo.File(
@@ -37,7 +37,6 @@ namespace RemoteApp.Forms.Droid {
                     rollingInterval: Serilog.RollingInterval.Day,
                     retainedFileCountLimit: 31,
                     fileSizeLimitBytes: 1024000,
-                    shared: true,
                     hooks: new LoggingFileLifecycleCycleHooks())
                 .WriteTo.AndroidLog()
                 .MinimumLevel.Debug()

@@ -12,7 +12,6 @@ using RemoteApp.Forms.Droid.Services;
 using RemoteApp.Forms.Services;
 using Xamarin.Essentials;
 using Xamarin.Forms.Platform.Android;
-using AndroidX.Core.View;
 using Views = Android.Views;
 
 namespace RemoteApp.Forms.Droid {
@@ -39,7 +38,7 @@ namespace RemoteApp.Forms.Droid {
 
             // Essentials and Forms are set up before LoadApplication, so App can use them while it
             // builds.
-            Platform.Init(this, savedInstanceState);
+            Xamarin.Essentials.Platform.Init(this, savedInstanceState);
             Xamarin.Forms.Forms.Init(this, savedInstanceState);
             LoadApplication(new App(injection => AndroidInjection.RegisterTypes(injection, this)));
 
@@ -86,7 +85,7 @@ namespace RemoteApp.Forms.Droid {
             // When the screen is locked we want to activate over the lock screen
             // if there is an RTP call either incoming or outgoing.
             if (_pttOverRtp.CallState != CallState.Idle &&
-                _pttOverRtp.CallState != CallState.Disconnected &&
+                _pttOverRtp.CallState != CallState.NotConnected &&
                 IsScreenLocked()) {
                 // Unlocking the screen if it is locked.
                 if ((int) Build.VERSION.SdkInt >= 26) {
@@ -114,12 +113,12 @@ namespace RemoteApp.Forms.Droid {
         }
         
         /// <summary>
-        /// Ignores states other than Idle and Disconnected. When the call ends, it finishes the
+        /// Ignores states other than Idle and NotConnected. When the call ends, it finishes the
         /// activity and clears the lock-screen settings made in OnStart.
         /// </summary>
         private void OnCallStateChanged(object sender, EventArgs e) {
             var callState = _pttOverRtp.CallState;
-            if (callState != CallState.Idle && callState != CallState.Disconnected) {
+            if (callState != CallState.Idle && callState != CallState.NotConnected) {
                 return;
             }
             
@@ -206,7 +205,7 @@ namespace RemoteApp.Forms.Droid {
 
 	    public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Android.Content.PM.Permission[] grantResults) {
             // Forwarded so that Xamarin.Essentials permission requests complete.
-            Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+            Xamarin.Essentials.Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
             base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
         }
     }

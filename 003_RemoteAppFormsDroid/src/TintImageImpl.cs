@@ -1,3 +1,6 @@
+// Found as "Garteno.TintImage": the resolution group is set beside TouchEffectImpl.
+[assembly: Xamarin.Forms.ExportEffect(typeof(RemoteApp.Forms.Droid.TintImageImpl), "TintImage")]
+
 namespace RemoteApp.Forms.Droid
 {
     using System.Linq;

@@ -7,6 +7,7 @@ using Android.Net;
 using Android.Net.Wifi;
 using Android.OS;
 using AndroidX.Core.App;
+using HeadExtension.Core;
 using HeadExtension.Core.Models;
 using HeadExtension.Core.Services;
 using RemoteApp.Forms.Services;
@@ -146,7 +147,7 @@ namespace RemoteApp.Forms.Droid.Services
         {
             if (_appState.Active == false)
             {
-                if (e.IdentType.Equals(CallMessages.IdentType.Individual))
+                if (e.IdentType.Equals(IdentType.Individual))
                 {
                     // Below Android 10 the activity can be started directly from the background.
                     // From Android 10 on, the call is shown through a full-screen-intent
@@ -166,7 +167,7 @@ namespace RemoteApp.Forms.Droid.Services
         }
 
         /// <summary>
-        /// The call notification is removed once the call drops to Disconnected or Dormant, so it
+        /// The call notification is removed once the call drops to NotConnected or Idle, so it
         /// does not stay after the call ends.
         /// </summary>
         private void OnCallStateChanged(object sender, EventArgs e)
@@ -174,8 +175,8 @@ namespace RemoteApp.Forms.Droid.Services
             CallState state = _pttOverRtp.CallState;
             switch (state)
             {
-                case CallState.Disconnected:
-                case CallState.Dormant:
+                case CallState.NotConnected:
+                case CallState.Idle:
                     ClearNotification();
                     break;
                 default:

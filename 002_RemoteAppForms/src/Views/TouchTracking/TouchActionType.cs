@@ -4,6 +4,7 @@ namespace RemoteApp.Forms.Views.TouchTracking
     {
         Pressed,
         Moved,
-        Released
+        Released,
+        Cancelled
     }
 }
