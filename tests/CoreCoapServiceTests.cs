@@ -196,7 +196,8 @@ namespace HeadExtension.Tests
             // The first heartbeat is refused: the link drops and the client registers again.
             WaitUntil(() => Events("Connected").Count() == 2);
             Assert.Single(Events("Disconnected"));
-            Assert.Equal(2, _peer.Requests.Count(r => r.Code == (int)Method.POST && r.UriPath == "hx/v0"));
+            // A retransmission under load repeats a message id, so registrations are counted by id.
+            Assert.Equal(2, _peer.Requests.Where(r => r.Code == (int)Method.POST && r.UriPath == "hx/v0").Select(r => r.MessageId).Distinct().Count());
             Assert.Equal(6000, Events("RtpPort").First());
             Assert.Equal("Radio One", _service.CurrentRadioId);
             Assert.Equal("127.0.0.1", _service.UnifyVehicleAddress);
