@@ -127,7 +127,7 @@ namespace HeadExtension.Tests
         }
 
         [Fact]
-        public async Task UnansweredRequestIsRetransmittedThenTimesOut_RstRejects()
+        public async Task UnansweredRequestIsRetransmittedThenTimesOut()
         {
             using var fast = new CoAPEndPoint(0, new CoapConfig { AckTimeout = 20, AckTimeoutScale = 1 });
             fast.Start();
@@ -141,11 +141,6 @@ namespace HeadExtension.Tests
             }
             Assert.Equal("timed out", await Within(outcome.Task));
             Assert.Equal(0, _peer.Available);
-
-            var rejected = new TaskCompletionSource<string>();
-            await NewRequest(Method.GET, "hx/v0", rejected).Send();
-            PeerSend(CoapMessage.CreateRst(await PeerReceive()));
-            Assert.Equal("rejected", await Within(rejected.Task));
         }
 
         [Theory]

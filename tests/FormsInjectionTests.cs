@@ -28,15 +28,19 @@ namespace HeadExtension.Tests
     }
 
     [Collection("Forms")]
-    public class FormsInjectionTests
+    public class FormsInjectionTests : IDisposable
     {
+        private readonly string _databaseFolder =
+            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "forms-injection-" + Guid.NewGuid())).FullName;
+
+        public void Dispose() => Directory.Delete(_databaseFolder, true);
+
         [Fact]
         public void App_builds_and_every_registered_type_resolves()
         {
             Device.PlatformServices = new PlatformServices();
             Device.Info = new ScreenInfo();
             DependencyService.Register<ISystemResourcesProvider, SystemResources>();
-            var databaseFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "forms-injection-" + Guid.NewGuid())).FullName;
 
             // The platform registers what AndroidInjection registers, asking for the same shared types it asks for.
             var app = new App(builder => builder
@@ -46,7 +50,7 @@ namespace HeadExtension.Tests
                 .RegisterSingleton<IAudioPlayer>(i => new MutePlayer(i.Get<IEditablePreferences>(), i.Get<RtpAudioSettings>()))
                 .RegisterSingleton<IWifiService>(i => new NoWifi(i.Get<IMessenger>()))
                 .RegisterSingleton<IImageService>(i => new NoImages())
-                .RegisterSingleton<ISqliteConnectionFactory>(i => new TempFolderSqlite(databaseFolder))
+                .RegisterSingleton<ISqliteConnectionFactory>(i => new TempFolderSqlite(_databaseFolder))
                 .RegisterSingleton<IGainControl>(i => new AutomaticGainControl()));
 
             Assert.IsType<MainPage>(app.MainPage);

@@ -27,7 +27,6 @@ namespace CoAP
         UriPort = 7,
         LocationPath = 8,
         UriPath = 11,
-        ContentFormat = 12,
         UriQuery = 15
     }
 }

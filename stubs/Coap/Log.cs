@@ -3,9 +3,6 @@ namespace CoAP.Log
 {
     public enum LogLevel
     {
-        Debug,
-        Info,
-        Warning,
         Error
     }
 

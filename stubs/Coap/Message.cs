@@ -74,9 +74,7 @@ namespace CoAP
 
         public IEnumerable<CoapOption> GetOptions(OptionType number) => Options.Where(o => o.Number == number);
 
-        public void AddOption(CoapOption option) => Options.Add(option);
-
-        public int RemoveOptions(OptionType number) => Options.RemoveAll(o => o.Number == number);
+        private void RemoveOptions(OptionType number) => Options.RemoveAll(o => o.Number == number);
 
         /// <summary>Uri-Path segments joined with '/', without a leading '/'.</summary>
         public string UriPath => string.Join("/", GetOptions(OptionType.UriPath).Select(o => o.StringValue));
@@ -93,7 +91,7 @@ namespace CoAP
                 RemoveOptions(OptionType.LocationPath);
                 foreach (var segment in (value ?? "").Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    AddOption(CoapOption.FromString(OptionType.LocationPath, segment));
+                    Options.Add(CoapOption.FromString(OptionType.LocationPath, segment));
                 }
             }
         }
@@ -107,7 +105,7 @@ namespace CoAP
                 RemoveOptions(OptionType.Observe);
                 if (value.HasValue)
                 {
-                    AddOption(CoapOption.FromUInt(OptionType.Observe, value.Value & 0xFFFFFF));
+                    Options.Add(CoapOption.FromUInt(OptionType.Observe, value.Value & 0xFFFFFF));
                 }
             }
         }

@@ -2,11 +2,9 @@
 // commands tap, press, type, toggle, answer and go back on what is visible, as a finger would.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
-using System.Threading;
 using RemoteApp.Forms.Views;
 using RemoteApp.Forms.Views.TouchTracking;
 using Xamarin.Forms;
@@ -17,7 +15,7 @@ namespace Host
     internal sealed class Commands
     {
         private const string Help =
-            "commands: screen | tap TEXT | press NAME | release NAME | type TEXT | toggle LABEL | answer BUTTON | menu | back | wait SECONDS | quit";
+            "commands: screen | tap TEXT | press NAME | release NAME | type TEXT | toggle LABEL | answer BUTTON | menu | back | quit";
 
         private readonly Screen _screen;
         private readonly UiThread _ui;
@@ -41,32 +39,17 @@ namespace Host
             var space = line.IndexOf(' ');
             var verb = space < 0 ? line : line.Substring(0, space);
             var argument = space < 0 ? "" : line.Substring(space + 1).Trim();
-            switch (verb)
+            if (verb == "quit")
             {
-                case "quit":
-                    return false;
-                case "wait":
-                    if (double.TryParse(argument, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds))
-                    {
-                        Thread.Sleep(TimeSpan.FromSeconds(seconds));
-                    }
-                    else
-                    {
-                        Output.Line(Help);
-                    }
-                    return true;
+                return false;
             }
 
             _ui.Invoke(() =>
             {
                 switch (verb)
                 {
-                    case "screen":
-                        foreach (var text in Render())
-                        {
-                            Output.Line(text);
-                        }
-                        break;
+                    // One write, so that lines printed by other threads (toasts) stay outside the listing.
+                    case "screen": Output.Line(string.Join(Environment.NewLine, Render())); break;
                     case "tap": Tap(argument); break;
                     case "press": Touch(argument, TouchActionType.Pressed); break;
                     case "release": Touch(argument, TouchActionType.Released); break;

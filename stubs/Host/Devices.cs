@@ -28,6 +28,7 @@ namespace Host
         private readonly RtpAudioSettings _rtpAudioSettings;
         private readonly string _path;
         private readonly Stopwatch _clock = new Stopwatch();
+        private readonly object _lock = new object();
         private Stream _stream;
         private long _samplesRead;
 
@@ -48,27 +49,33 @@ namespace Host
 
         public void Read(short[] buffer)
         {
-            var count = _rtpAudioSettings.SamplesPerPacket;
-            var bytes = new byte[count * 2];
-            var read = 0;
-            while (_stream != null && read < bytes.Length)
+            TimeSpan due;
+            // Unmute rewinds from another thread while the sender thread reads.
+            lock (_lock)
             {
-                var n = _stream.Read(bytes, read, bytes.Length - read);
-                if (n == 0)
+                var count = _rtpAudioSettings.SamplesPerPacket;
+                var bytes = new byte[count * 2];
+                var read = 0;
+                while (_stream != null && read < bytes.Length)
                 {
-                    break;
+                    var n = _stream.Read(bytes, read, bytes.Length - read);
+                    if (n == 0)
+                    {
+                        break;
+                    }
+                    read += n;
                 }
-                read += n;
-            }
 
-            for (var i = 0; i < count; i++)
-            {
-                buffer[i] = i * 2 + 1 < read ? BitConverter.ToInt16(bytes, i * 2) : (short)0;
+                for (var i = 0; i < count; i++)
+                {
+                    buffer[i] = i * 2 + 1 < read ? BitConverter.ToInt16(bytes, i * 2) : (short)0;
+                }
+
+                _samplesRead += count;
+                due = TimeSpan.FromSeconds((double)_samplesRead / _rtpAudioSettings.SampleRate) - _clock.Elapsed;
             }
 
             // The read returns when the samples would have been recorded.
-            _samplesRead += count;
-            var due = TimeSpan.FromSeconds((double)_samplesRead / _rtpAudioSettings.SampleRate) - _clock.Elapsed;
             if (due > TimeSpan.Zero)
             {
                 Thread.Sleep(due);
@@ -83,10 +90,13 @@ namespace Host
 
         private void Rewind()
         {
-            _stream?.Dispose();
-            _stream = _path != null && File.Exists(_path) ? File.OpenRead(_path) : null;
-            _samplesRead = 0;
-            _clock.Restart();
+            lock (_lock)
+            {
+                _stream?.Dispose();
+                _stream = _path != null && File.Exists(_path) ? File.OpenRead(_path) : null;
+                _samplesRead = 0;
+                _clock.Restart();
+            }
         }
     }
 

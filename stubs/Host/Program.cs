@@ -29,7 +29,7 @@ namespace Host
         /// <summary>
         /// The Android head's folder (003_RemoteAppFormsDroid), for its drawables and assets.
         /// </summary>
-        public string DroidFolder { get; set; } = FindDroidFolder();
+        public string DroidFolder { get; } = FindDroidFolder();
 
         private static string FindDroidFolder()
         {
@@ -59,8 +59,7 @@ namespace Host
                     case "--mic": settings.MicrophoneFile = Path.GetFullPath(args[++i]); break;
                     case "--speaker": settings.SpeakerFile = Path.GetFullPath(args[++i]); break;
                     case "--deny-mic": settings.MicrophoneWithheld = true; break;
-                    case "--droid": settings.DroidFolder = Path.GetFullPath(args[++i]); break;
-                    default: throw new ArgumentException($"Unknown setting {args[i]}. Settings: --radio ADDRESS --data FOLDER --mic FILE --speaker FILE --deny-mic --droid FOLDER");
+                    default: throw new ArgumentException($"Unknown setting {args[i]}. Settings: --radio ADDRESS --data FOLDER --mic FILE --speaker FILE --deny-mic");
                 }
             }
             return settings;

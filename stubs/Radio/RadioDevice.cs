@@ -538,9 +538,7 @@ namespace RadioStandIn
                 Status = individual ? _ringing : _ok,
                 OriginatedLocally = false,
                 From = Person(remote),
-                To = individual
-                    ? new CommsEndpoint { Reach = Reach.Unicast, Label = _name, Uris = new List<string> { $"sip:{_name.Replace(' ', '.')}@radio.local" } }
-                    : _groups[_selectorIndex],
+                To = individual ? Person(_name) : _groups[_selectorIndex],
                 RemoteTalker = individual ? null : remote
             };
             _print(individual

@@ -20,6 +20,7 @@ namespace RadioStandIn
         private readonly Action<string> _print;
         private readonly object _lock = new object();
         private readonly MuLawDecoder _decoder = new MuLawDecoder();
+        private readonly RtpPacketParser _parser = new RtpPacketParser();
         private readonly byte[] _tone = MakeTone(440, 8000);
 
         // Receive statistics, guarded by _lock.
@@ -74,11 +75,7 @@ namespace RadioStandIn
             {
                 return;
             }
-            var offset = _headerLength + 4 * (packet[0] & 0x0F);
-            if ((packet[0] & 0x10) != 0 && packet.Length >= offset + 4)
-            {
-                offset += 4 + 4 * ((packet[offset + 2] << 8) | packet[offset + 3]);
-            }
+            var payload = _parser.Parse(packet, new RtpPacket());
 
             lock (_lock)
             {
@@ -92,9 +89,9 @@ namespace RadioStandIn
                 _received++;
                 _windowPackets++;
                 _lastPacket = now;
-                for (var i = offset; i < packet.Length; i++)
+                foreach (var b in payload)
                 {
-                    double sample = _decoder.MuLawToLinearSample(packet[i]);
+                    double sample = _decoder.MuLawToLinearSample(b);
                     _windowSquares += sample * sample;
                     _windowSamples++;
                 }
@@ -170,33 +167,28 @@ namespace RadioStandIn
         private void ToneLoop()
         {
             var random = new Random();
-            var ssrc = (uint)random.Next();
-            var sequence = (ushort)random.Next();
-            var timestamp = (uint)random.Next();
-            var packet = new byte[_headerLength + _samplesPerPacket];
+            var rtp = new RtpPacket
+            {
+                Version = 2,
+                PayloadType = PayloadType.PCMU,
+                SsrcIdentifier = (uint)random.Next(),
+                SequenceNumber = (ushort)random.Next(),
+                TimeStamp = (uint)random.Next(),
+                Payload = new byte[_samplesPerPacket]
+            };
             var toneIndex = 0;
             var sent = 0;
             var clock = Stopwatch.StartNew();
 
             while (_toneRunning)
             {
-                packet[0] = 0x80;
-                packet[1] = (byte)(sent == 0 ? 0x80 : 0x00);
-                packet[2] = (byte)(sequence >> 8);
-                packet[3] = (byte)sequence;
-                packet[4] = (byte)(timestamp >> 24);
-                packet[5] = (byte)(timestamp >> 16);
-                packet[6] = (byte)(timestamp >> 8);
-                packet[7] = (byte)timestamp;
-                packet[8] = (byte)(ssrc >> 24);
-                packet[9] = (byte)(ssrc >> 16);
-                packet[10] = (byte)(ssrc >> 8);
-                packet[11] = (byte)ssrc;
+                rtp.Marker = sent == 0;
                 for (var i = 0; i < _samplesPerPacket; i++)
                 {
-                    packet[_headerLength + i] = _tone[toneIndex];
+                    rtp.Payload[i] = _tone[toneIndex];
                     toneIndex = (toneIndex + 1) % _tone.Length;
                 }
+                var packet = _parser.ToBytes(rtp);
 
                 List<IPEndPoint> targets;
                 lock (_lock)
@@ -219,8 +211,8 @@ namespace RadioStandIn
                 }
 
                 sent++;
-                sequence++;
-                timestamp += _samplesPerPacket;
+                rtp.SequenceNumber++;
+                rtp.TimeStamp += _samplesPerPacket;
                 var wait = sent * 20 - clock.ElapsedMilliseconds;
                 if (wait > 0)
                 {

@@ -7,13 +7,13 @@ namespace SkiaSharp.Views.Forms
 {
     public class SKCanvasView : View
     {
-        // Device pixels per Forms unit; CanvasSize is the view's size times this.
-        private const double Density = 1.0;
-
         private readonly object _paintLock = new object();
         private SKSurface _surface;
         private SKImageInfo _surfaceInfo;
 
+        /// <summary>
+        /// The view's size, at one pixel per Forms unit.
+        /// </summary>
         public SKSize CanvasSize { get; private set; }
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace SkiaSharp.Views.Forms
                     _surfaceInfo = info;
                 }
 
-                OnPaintSurface(new SKPaintSurfaceEventArgs(_surface, info));
+                OnPaintSurface(new SKPaintSurfaceEventArgs(_surface));
                 _surface.Canvas.Flush();
             }
         }
@@ -49,7 +49,7 @@ namespace SkiaSharp.Views.Forms
         {
             base.OnSizeAllocated(width, height);
 
-            CanvasSize = new SKSize((float)(width * Density), (float)(height * Density));
+            CanvasSize = new SKSize((float)width, (float)height);
             InvalidateSurface();
         }
     }

@@ -5,14 +5,11 @@ namespace SkiaSharp.Views.Forms
 {
     public class SKPaintSurfaceEventArgs : EventArgs
     {
-        public SKPaintSurfaceEventArgs(SKSurface surface, SKImageInfo info)
+        public SKPaintSurfaceEventArgs(SKSurface surface)
         {
             Surface = surface;
-            Info = info;
         }
 
         public SKSurface Surface { get; }
-
-        public SKImageInfo Info { get; }
     }
 }

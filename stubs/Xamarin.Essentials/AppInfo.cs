@@ -1,4 +1,4 @@
-// Stands in for Xamarin.Essentials.AppInfo: name and version of the running host program.
+// Stands in for Xamarin.Essentials.AppInfo: the name of the running host program.
 using System.Reflection;
 
 namespace Xamarin.Essentials
@@ -6,7 +6,5 @@ namespace Xamarin.Essentials
     public static class AppInfo
     {
         public static string Name => Assembly.GetEntryAssembly()?.GetName().Name;
-
-        public static string VersionString => Assembly.GetEntryAssembly()?.GetName().Version?.ToString();
     }
 }

@@ -5,39 +5,20 @@ namespace Xamarin.Essentials
 {
     public enum PermissionStatus
     {
-        Unknown = 0,
+        // The served enum's values, which 002 compiled in.
         Denied = 1,
-        Disabled = 2,
-        Granted = 3,
-        Restricted = 4
+        Granted = 3
     }
 
     public static class Permissions
     {
-        public static Task<PermissionStatus> CheckStatusAsync<TPermission>() where TPermission : BasePermission, new() =>
-            new TPermission().CheckStatusAsync();
+        public static Task<PermissionStatus> CheckStatusAsync<TPermission>() =>
+            Task.FromResult(HostEnvironment.MicrophoneWithheld ? PermissionStatus.Denied : PermissionStatus.Granted);
 
-        public static Task<PermissionStatus> RequestAsync<TPermission>() where TPermission : BasePermission, new() =>
-            new TPermission().RequestAsync();
+        public static Task<PermissionStatus> RequestAsync<TPermission>() => CheckStatusAsync<TPermission>();
 
-        public abstract class BasePermission
+        public class Microphone
         {
-            public abstract Task<PermissionStatus> CheckStatusAsync();
-
-            public abstract Task<PermissionStatus> RequestAsync();
-        }
-
-        public class BasePlatformPermission : BasePermission
-        {
-            public override Task<PermissionStatus> CheckStatusAsync() => Task.FromResult(PermissionStatus.Granted);
-
-            public override Task<PermissionStatus> RequestAsync() => CheckStatusAsync();
-        }
-
-        public class Microphone : BasePlatformPermission
-        {
-            public override Task<PermissionStatus> CheckStatusAsync() =>
-                Task.FromResult(HostEnvironment.MicrophoneWithheld ? PermissionStatus.Denied : PermissionStatus.Granted);
         }
     }
 }

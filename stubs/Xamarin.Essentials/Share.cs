@@ -23,20 +23,13 @@ namespace Xamarin.Essentials
         public ShareFile File { get; set; }
     }
 
-    public abstract class FileBase
+    public class ShareFile
     {
-        internal FileBase(string fullPath)
+        public ShareFile(string fullPath)
         {
             FullPath = fullPath;
         }
 
         public string FullPath { get; }
-    }
-
-    public class ShareFile : FileBase
-    {
-        public ShareFile(string fullPath) : base(fullPath)
-        {
-        }
     }
 }

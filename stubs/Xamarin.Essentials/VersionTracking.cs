@@ -1,4 +1,6 @@
-// Stands in for Xamarin.Essentials.VersionTracking: the current version is the app's version.
+// Stands in for Xamarin.Essentials.VersionTracking: the current version is the running host program's version.
+using System.Reflection;
+
 namespace Xamarin.Essentials
 {
     public static class VersionTracking
@@ -7,6 +9,6 @@ namespace Xamarin.Essentials
         {
         }
 
-        public static string CurrentVersion => AppInfo.VersionString;
+        public static string CurrentVersion => Assembly.GetEntryAssembly()?.GetName().Version?.ToString();
     }
 }

@@ -7,9 +7,5 @@ namespace HeadExtension.Core.Rtp
         Task Start(int port);
 
         void Stop();
-
-        void Mute();
-
-        void Unmute();
     }
 }

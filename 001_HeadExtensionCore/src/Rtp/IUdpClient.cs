@@ -26,8 +26,7 @@ namespace HeadExtension.Core.Rtp
 
         /// <summary>
         /// Blocks until a datagram arrives and returns it within buffer. Returns an empty span
-        /// when the socket is closed or replaced by Close or Start; throws a SocketException with
-        /// SocketError.NotSocket when the socket was disposed by anything else.
+        /// when the socket is closed or replaced by Close or Start.
         /// </summary>
         Span<byte> Receive(byte[] buffer);
 

@@ -87,10 +87,6 @@ namespace HeadExtension.Core.Rtp
                 // Close or Start replaced the socket beneath the receive.
                 return null;
             }
-            catch (ObjectDisposedException)
-            {
-                throw new SocketException((int)SocketError.NotSocket);
-            }
         }
 
         public void Close()

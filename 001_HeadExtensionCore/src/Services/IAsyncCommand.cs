@@ -1,4 +1,3 @@
-using System.Threading.Tasks;
 using System.Windows.Input;
 
 namespace HeadExtension.Core.Services
@@ -8,6 +7,5 @@ namespace HeadExtension.Core.Services
     /// </summary>
     public interface IAsyncCommand<T> : ICommand
     {
-        Task ExecuteAsync(T parameter);
     }
 }

@@ -9,7 +9,5 @@ namespace HeadExtension.Core.Services
         void Set();
 
         void Wait();
-
-        bool Wait(int milliseconds);
     }
 }

@@ -16,7 +16,6 @@ namespace HeadExtension.Core.Services
         event EventHandler<EventArgs<CallMessages.Talker>> Receiving;
         event EventHandler ReceivingFinished;
         event EventHandler<EventArgs<int>> RtpPort;
-        event EventHandler RadioBusy;
         event EventHandler EmergencyCallStarted;
         event EventHandler EmergencyCallEnded;
         event EventHandler EmergencySupportChanged;

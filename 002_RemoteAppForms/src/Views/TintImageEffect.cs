@@ -17,10 +17,7 @@ namespace RemoteApp.Forms.Views
 
         private static void OnTintColorChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            if (!(bindable is Element element))
-            {
-                return;
-            }
+            var element = (Element)bindable;
 
             // The platform effect reads the colour only when attached, so a new colour replaces the effect.
             var oldEffect = element.Effects.FirstOrDefault(e => e is TintImage);

@@ -134,6 +134,7 @@ namespace CoAP.Net
 
         private void Retransmit(Exchange exchange)
         {
+            var failed = false;
             lock (_lock)
             {
                 if (!_byMessageId.TryGetValue(exchange.Request.ID, out var current) || current != exchange)
@@ -145,7 +146,7 @@ namespace CoAP.Net
                     _byMessageId.Remove(exchange.Request.ID);
                     _byToken.Remove(Key(exchange.Request.Token));
                     exchange.Timer.Dispose();
-                    exchange.Failed = true;
+                    failed = true;
                 }
                 else
                 {
@@ -154,7 +155,7 @@ namespace CoAP.Net
                     exchange.Timer.Change(exchange.Timeout, Timeout.Infinite);
                 }
             }
-            if (exchange.Failed)
+            if (failed)
             {
                 exchange.Request.OnTimedOut();
                 return;
@@ -337,7 +338,6 @@ namespace CoAP.Net
             public Timer Timer;
             public int Timeout;
             public int Attempts;
-            public bool Failed;
         }
     }
 }
