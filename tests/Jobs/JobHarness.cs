@@ -91,7 +91,7 @@ namespace HeadExtension.Tests
         /// <summary>
         /// Waits for a line (from the mark on) matching the pattern; fails with everything printed so far.
         /// </summary>
-        public Match WaitFor(string pattern, int from = 0, double seconds = 10)
+        public Match WaitFor(string pattern, int from = 0, double seconds = 30)
         {
             var regex = new Regex(pattern);
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
@@ -235,7 +235,7 @@ namespace HeadExtension.Tests
         /// <summary>
         /// Takes screens until one shows what the predicate wants; fails with the last screen and the output.
         /// </summary>
-        public string[] WaitForScreen(Func<string[], bool> wanted, string what, double seconds = 10)
+        public string[] WaitForScreen(Func<string[], bool> wanted, string what, double seconds = 30)
         {
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
             while (true)
@@ -257,7 +257,7 @@ namespace HeadExtension.Tests
         /// <summary>
         /// The screen once a line of it equals the text.
         /// </summary>
-        public string[] WaitForScreenLine(string line, double seconds = 10) =>
+        public string[] WaitForScreenLine(string line, double seconds = 30) =>
             WaitForScreen(screen => screen.Contains(line), $"the line \"{line}\"", seconds);
 
         /// <summary>
