@@ -80,25 +80,13 @@ namespace Host
                 yield break;
             }
 
-            while (true)
+            page = Screen.Innermost(page);
+            if (NavigationPage.GetTitleView(page) is View titleView)
             {
-                switch (page)
-                {
-                    case FlyoutPage flyoutPage:
-                        page = flyoutPage.Detail;
-                        continue;
-                    case NavigationPage navigationPage:
-                        page = navigationPage.CurrentPage;
-                        if (NavigationPage.GetTitleView(page) is View titleView)
-                        {
-                            yield return titleView;
-                        }
-                        continue;
-                }
-
-                yield return page;
-                yield break;
+                yield return titleView;
             }
+
+            yield return page;
         }
 
         private static bool IsShown(Element element) => !(element is VisualElement visualElement) || visualElement.IsVisible;

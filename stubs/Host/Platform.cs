@@ -387,7 +387,10 @@ namespace Host
 
         public void PageChanged() => Output.Line($"page: {Describe(Top)}");
 
-        public static string Describe(Page page)
+        /// <summary>
+        /// The page a person sees: a flyout page shows its detail, a navigation page its current page.
+        /// </summary>
+        public static Page Innermost(Page page)
         {
             while (true)
             {
@@ -401,8 +404,14 @@ namespace Host
                         continue;
                 }
 
-                return string.IsNullOrEmpty(page.Title) ? page.GetType().Name : $"{page.GetType().Name} \"{page.Title}\"";
+                return page;
             }
+        }
+
+        public static string Describe(Page page)
+        {
+            page = Innermost(page);
+            return string.IsNullOrEmpty(page.Title) ? page.GetType().Name : $"{page.GetType().Name} \"{page.Title}\"";
         }
 
         private void OnAlert(Page sender, AlertArguments arguments)
