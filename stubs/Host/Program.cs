@@ -148,6 +148,8 @@ namespace Host
             });
             ui.Settle();
             Output.Line("quit");
+            // On a phone the system ends the process; here the core's foreground audio thread would keep it alive.
+            Environment.Exit(0);
             return 0;
         }
     }

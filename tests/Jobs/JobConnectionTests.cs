@@ -58,6 +58,7 @@ namespace HeadExtension.Tests
             var from = rig.Host.Count;
             rig.Send("quit");
             rig.Host.WaitFor("^quit$", from);
+            Assert.Equal(0, rig.Host.WaitForExit());
             rig.Host.Dispose();
             var linesBefore = ReadShared(log).Length;
             rig.StartHost();

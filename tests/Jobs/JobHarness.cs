@@ -89,6 +89,12 @@ namespace HeadExtension.Tests
         }
 
         /// <summary>
+        /// Waits for the process to end by itself; its exit code, or null if it is still running.
+        /// </summary>
+        public int? WaitForExit(double seconds = 30) =>
+            _process.WaitForExit(TimeSpan.FromSeconds(seconds)) ? _process.ExitCode : (int?)null;
+
+        /// <summary>
         /// Waits for a line (from the mark on) matching the pattern; fails with everything printed so far.
         /// </summary>
         public Match WaitFor(string pattern, int from = 0, double seconds = 30)
