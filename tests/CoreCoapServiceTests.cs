@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CoAP;
 using HeadExtension.Core;
+using HeadExtension.Core.Messages;
 using HeadExtension.Core.Protobuf;
 using HeadExtension.Core.Services;
 using HeadExtension.Core.Services.CallMessages;
@@ -98,6 +99,7 @@ namespace HeadExtension.Tests
         private readonly ProtobufConvert _protobuf = new(new FakePlatform());
         private readonly PumpSynchronizationContext _context = new();
         private readonly LoopbackCoapPeer _peer;
+        private readonly FakeMessenger _messenger = new();
         private readonly CoapService _service;
         private readonly ConcurrentQueue<(string Name, object Data)> _events = new();
         private int _heartbeatReplies;
@@ -105,7 +107,7 @@ namespace HeadExtension.Tests
         public CoreCoapServiceTests()
         {
             _peer = new LoopbackCoapPeer(Respond);
-            _service = new CoapService(Serilog.Core.Logger.None, _protobuf, new FakeMessenger());
+            _service = new CoapService(Serilog.Core.Logger.None, _protobuf, _messenger);
             _service.Connected += (_, _) => _events.Enqueue(("Connected", null));
             _service.Disconnected += (_, _) => _events.Enqueue(("Disconnected", null));
             _service.RtpPort += (_, e) => _events.Enqueue(("RtpPort", e.Data));
@@ -127,9 +129,9 @@ namespace HeadExtension.Tests
             _peer.Dispose();
         }
 
-        public static void WaitUntil(Func<bool> condition)
+        public static void WaitUntil(Func<bool> condition, int seconds = 5)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(5);
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition() && DateTime.UtcNow < deadline) Thread.Sleep(10);
             Assert.True(condition(), "timed out");
         }
@@ -207,6 +209,24 @@ namespace HeadExtension.Tests
         }
 
         [Fact]
+        public void NetworkChangeWhileConnectedRegistersAgainAndObservesAgain()
+        {
+            ConnectAndObserve();
+
+            _messenger.Send(new NetworkChangedMessage(this));
+
+            // The restart is taken up after the heartbeat wait, a third of the 10 s inactivity timeout.
+            WaitUntil(() => Events("Connected").Count() == 2, 15);
+            Assert.Single(Events("Disconnected"));
+            Assert.Equal(2, _peer.Requests.Where(r => r.Code == (int)Method.POST && r.UriPath == "hx/v0").Select(r => r.MessageId).Distinct().Count());
+            WaitUntil(() => _peer.Requests.Where(r => r.UriPath == "comms/v0" && r.Observe == 0).Select(r => r.MessageId).Distinct().Count() == 2);
+            Assert.Empty(_context.Errors);
+        }
+
+        [Fact]
+        public void StopBeforeConnectReturns() => Assert.True(_service.Stop().Wait(5000));
+
+        [Fact]
         public void SessionNotificationsBecomeInvitesTalkersAndCallEnd()
         {
             ConnectAndObserve();
@@ -270,6 +290,12 @@ namespace HeadExtension.Tests
             Assert.Equal(new[] { 0, 2 }, endpoints.Members.Select(m => m.Index));
             Assert.Equal(new[] { "G0", "G2" }, endpoints.Members.Select(m => m.Label));
             Assert.Equal("Radio One", endpoints.RadioId);
+
+            // An entry past the radio's end is refused, which ends the batch at that index.
+            var (none, stoppedAt) = _service.GetEndpointsBatched(zone, 2, 1000, new FakeCommsSelectorInfo { SelectorCount = 5 })
+                .WaitAsync(TimeSpan.FromSeconds(5)).Result;
+            Assert.Null(none);
+            Assert.Equal(3, stoppedAt);
 
             _peer.Notify("emergency/v0", _protobuf.ToProtobuf(new EmergencyStatus { IsPresetEmergencySupported = true, IsInEmergency = true }));
             WaitUntil(() => Events("EmergencyStarted").Any());

@@ -194,6 +194,18 @@ namespace HeadExtension.Tests
         public event EventHandler PreferencesChanged;
     }
 
+    public class FakeColors : IColorsService
+    {
+        public System.Drawing.Color LightGrey => System.Drawing.Color.LightGray;
+        public System.Drawing.Color DarkGrey => System.Drawing.Color.DarkGray;
+        public System.Drawing.Color LightBlue => System.Drawing.Color.LightBlue;
+        public System.Drawing.Color DarkBlue => System.Drawing.Color.DarkBlue;
+        public System.Drawing.Color LightRed => System.Drawing.Color.Pink;
+        public System.Drawing.Color DarkRed => System.Drawing.Color.DarkRed;
+        public System.Drawing.Color LightGreen => System.Drawing.Color.LightGreen;
+        public System.Drawing.Color DarkGreen => System.Drawing.Color.DarkGreen;
+    }
+
     public class FakeDateTimeService : IDateTimeService
     {
         public DateTime UtcNow { get; set; } = new DateTime(2024, 1, 1, 12, 0, 0, DateTimeKind.Utc);

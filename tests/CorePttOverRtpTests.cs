@@ -5,6 +5,7 @@ using HeadExtension.Core.Messages;
 using HeadExtension.Core.Models;
 using HeadExtension.Core.Services;
 using HeadExtension.Core.Services.CallMessages;
+using HeadExtension.Core.ViewModels;
 using Xunit;
 
 namespace HeadExtension.Tests
@@ -169,6 +170,22 @@ namespace HeadExtension.Tests
             Assert.Equal(CallState.InCallIdle, _ptt.CallState);
             Assert.Equal("Carol", _ptt.CurrentIndividual.Name);
             Assert.Single(_messenger.Sent.OfType<IndividualCallStartMessage>());
+        }
+
+        [Fact]
+        public void RowsReplacedByAZoneChangeNoLongerFollowTheCurrentGroup()
+        {
+            _groups.Groups.Add(new GroupItemModel { GroupId = 7, ZoneId = _radio.CurrentZoneId, RadioId = _radio.CurrentRadioId, Name = "G7" });
+            var list = new GroupsViewModel(_groups, _ptt, Serilog.Core.Logger.None, new FakeColors(), null);
+            var replaced = list.Groups.First();
+
+            _radio.RaiseCurrentZoneChanged();
+            _radio.CurrentGroupIndex = 7;
+            _radio.RaiseCurrentGroupChanged();
+
+            Assert.True(list.Groups.First().ItemSelected);
+            Assert.NotSame(replaced, list.Groups.First());
+            Assert.False(replaced.ItemSelected);
         }
 
         [Fact]

@@ -89,6 +89,51 @@ namespace HeadExtension.Tests
             Assert.False(client.Send(new byte[] { 1 }));
         }
 
+        [Fact]
+        public async Task StopKeepsThePortClosedWhenTheSocketReportsNotSocket_UntilTheNextStart()
+        {
+            var settings = new RtpAudioSettings();
+            var client = new NotSocketAfterCloseClient();
+            var receiver = new RtpReceiver(client, new RepeatingThread(), new AsyncThread(), new RecordingPlayer(),
+                new RtpPacketParser(), new MuLawDecoder(), new JitterBuffer(), settings,
+                new MemoryPool<JitterBufferEntry>(() => new JitterBufferEntry(settings)), Logger.None);
+
+            _ = receiver.Start(5000);
+            receiver.Stop();
+            await Task.Delay(200);
+            Assert.Equal(1, client.Starts);
+
+            _ = receiver.Start(5000);
+            Assert.Equal(2, client.Starts);
+            receiver.Dispose();
+        }
+
+        /// <summary>
+        /// A socket whose receive blocks until Close, then fails with NotSocket, as the phone's does.
+        /// </summary>
+        private class NotSocketAfterCloseClient : IUdpClient
+        {
+            private readonly ManualResetEventSlim _closed = new ManualResetEventSlim();
+            public int Starts;
+
+            public void Start(int port)
+            {
+                Interlocked.Increment(ref Starts);
+                _closed.Reset();
+            }
+
+            public void Start() => Start(0);
+            public void Connect(string address, int port) { }
+            public bool Send(byte[] packet) => false;
+            public void Close() => _closed.Set();
+
+            public Span<byte> Receive(byte[] buffer)
+            {
+                _closed.Wait();
+                throw new SocketException((int)SocketError.NotSocket);
+            }
+        }
+
         private class RampRecorder : IAudioRecorder
         {
             public static readonly short[] Ramp = Enumerable.Range(0, 160).Select(i => (short)(i * 400 - 32000)).ToArray();

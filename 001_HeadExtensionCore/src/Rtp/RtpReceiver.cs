@@ -253,12 +253,11 @@ namespace HeadExtension.Core.Rtp
                 }
                 catch (SocketException e)
                 {
-                    // NotSocket means the socket was closed beneath the receive, so it is reopened
-                    // on the same port and this pass ends.
+                    // NotSocket means the socket was closed beneath the receive, by Stop, Dispose or
+                    // a rebind in Start, so the pass ends and the loop parks until Start.
                     if (e.SocketErrorCode == SocketError.NotSocket)
                     {
-                        _logger.Warning("Receive failed with SocketException " + e.Message + " restarting socket");
-                        _client.Start(_port);
+                        _logger.Warning("Receive failed with SocketException " + e.Message + " waiting for start");
                     }
                     else
                     {

@@ -110,6 +110,8 @@ namespace HeadExtension.Core.Rtp
 
         public void Stop()
         {
+            // Cleared first, so the first send that fails after Stop waits for the next Start.
+            _ready.Reset();
             _client.Close();
         }
 

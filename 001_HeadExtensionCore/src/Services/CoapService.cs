@@ -116,7 +116,7 @@ namespace HeadExtension.Core.Services
         private string _deviceName;
 
         private bool _running;
-        private readonly ManualResetEvent _stopped = new ManualResetEvent(false);
+        private readonly ManualResetEvent _stopped = new ManualResetEvent(true);
 
         private string _radioName;
         private TalkIntentStatus _talkIntentStatus;
@@ -350,6 +350,7 @@ namespace HeadExtension.Core.Services
             {
                 _logger.Debug("TalkerResponse error " + response.CodeString);
                 TalkerObserveFail(CoapClient.FailReason.Rejected, uri);
+                return;
             }
 
             // A null payload is decoded as an empty message, so all fields take their protobuf
@@ -696,6 +697,14 @@ namespace HeadExtension.Core.Services
                     // short.
                     await Task.Run(() => _connectWaitHandle.WaitOne((int)Math.Floor(_hxClient.InactivityTimeout * 1000 / 3.0)));
                 }
+            }
+
+            // A restart drops the registration, so the next pass registers again on the new
+            // endpoint and the observers are rebuilt there.
+            if (_connected)
+            {
+                _connected = false;
+                HandleDisconnect();
             }
         }
 
@@ -1487,28 +1496,22 @@ namespace HeadExtension.Core.Services
             try
             {
                 stopWatch.Start();
-                resp = await req.SendAsync();
+                var sending = req.SendAsync();
+                // A request with no outcome after timeoutMs is cancelled, which completes it with no
+                // response.
+                if (await Task.WhenAny(sending, Task.Delay(timeoutMs)) != sending)
+                {
+                    req.Cancel();
+                }
+                resp = await sending;
                 if (resp != null)
                 {
                     stopWatch.Stop();
                     _logger.Debug($"SendRequest [{caller}] [Thread='{Thread.CurrentThread.ManagedThreadId}'][Code='{resp.CodeString}'][Elapsed='{stopWatch.Elapsed}'] method='{req.Method}' path='{req.UriPath}'");
                 }
 
-                // For connection-bound requests a missing or unsuccessful response becomes null,
-                // so callers only check for null; registration requests get the raw response to
-                // inspect codes such as ServiceUnavailable.
-                if (resp == null)
-                {
-                    if (requiresConnection)
-                    {
-                        return null;
-                    }
-                }
-                else if (!resp.IsSuccess && requiresConnection)
-                {
-                    return null;
-                }
-
+                // A missing response is null; an error response is returned as it is, so callers
+                // can tell codes such as NotFound or ServiceUnavailable apart.
                 return resp;
             }
             finally

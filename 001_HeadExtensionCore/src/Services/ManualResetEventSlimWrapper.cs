@@ -31,14 +31,28 @@ namespace HeadExtension.Core.Services
         {
             // After dispose, Wait returns false at once rather than touching the disposed event,
             // which would throw ObjectDisposedException.
+            // A Dispose that lands between the check and the wait gives false too.
             if (_disposing) return false;
-            return _manualResetEvent.Wait(milliseconds);
+            try
+            {
+                return _manualResetEvent.Wait(milliseconds);
+            }
+            catch (ObjectDisposedException)
+            {
+                return false;
+            }
         }
 
         public void Wait()
         {
             if (_disposing) return;
-            _manualResetEvent.Wait();
+            try
+            {
+                _manualResetEvent.Wait();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
 
         protected virtual void Dispose(bool disposing)

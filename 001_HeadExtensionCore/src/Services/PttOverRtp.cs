@@ -117,7 +117,14 @@ namespace HeadExtension.Core.Services
                         var currentGroup = GetCurrentGroup();
                         if (currentGroup != null && currentGroup.Matches(zoneId, groupId))
                         {
-                            groupChangedSemaphore.Release();
+                            try
+                            {
+                                groupChangedSemaphore.Release();
+                            }
+                            catch (ObjectDisposedException)
+                            {
+                                // The wait has ended and the semaphore is gone.
+                            }
                         }
                     };
 
@@ -159,8 +166,8 @@ namespace HeadExtension.Core.Services
             }
             finally
             {
-                // The handler is removed on every exit path so a late event cannot release an
-                // already disposed semaphore.
+                // The handler is removed on every exit path; an event already under way when the
+                // semaphore is disposed finds it gone and does nothing.
                 if (onCurrentGroupChanged != null)
                 {
                     _radioCommandService.CurrentGroupChanged -= onCurrentGroupChanged;
@@ -807,6 +814,8 @@ namespace HeadExtension.Core.Services
             _logger.Debug("disconnected");
             _connected = false;
             _individualCallInProgress = false;
+            _talkStatusActive = false;
+            _txAudioAvailable = false;
             _audio.Mute();
             _pttDown.Reset();
             ChangeCallState(_ =>

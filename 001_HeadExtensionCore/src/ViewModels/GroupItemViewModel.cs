@@ -208,6 +208,7 @@ namespace HeadExtension.Core.ViewModels
 
         public void UnsubscribeEvents()
         {
+            _pttOverRtp.GroupChanged -= PttOverRtp_GroupChanged;
             _groupsProvider.GroupChanged -= GroupsProvider_GroupChanged;
             _pttOverRtp.CallStateChanged -= PttOverRtp_CallStateChanged;
         }

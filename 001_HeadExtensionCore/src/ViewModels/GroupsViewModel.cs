@@ -121,6 +121,11 @@ namespace HeadExtension.Core.ViewModels
                     // merged into GroupId order with the existing rows.
                     _groups.Insert(_groups.Count - 1, newGroup);
                 }
+                else
+                {
+                    // The row already listed stays, so the new one is thrown away.
+                    newGroup.UnsubscribeEvents();
+                }
             }
 
             SelectGroup();            
@@ -178,7 +183,12 @@ namespace HeadExtension.Core.ViewModels
             lock (_groupLock)
             {
                 // The collection is refilled in place, so bindings keep the same instance and get
-                // per-item change notices.
+                // per-item change notices. The rows thrown away are unsubscribed; the placeholder
+                // is kept.
+                foreach (var group in Groups.Where(g => g != _dummyGroup))
+                {
+                    group.UnsubscribeEvents();
+                }
                 Groups.Clear();
                 foreach (var group in newGroups)
                 {

@@ -118,11 +118,11 @@ namespace HeadExtension.Core.ViewModels
         /// </summary>
         public async void Start()
         {
+            // Set before the state is applied, so a call that has already ended clears it and the
+            // timer does not start.
+            _callInProgress = true;
             await ChangeCallState();
 
-            // The state is applied before the timer starts. If the call has already ended, the
-            // flag is then set back to true and the timer keeps running after the screen closes.
-            _callInProgress = true;
             await RunCallTimer();
         }
 

@@ -101,10 +101,6 @@ namespace HeadExtension.Core.ViewModels
             }
         }
 
-        /// <summary>
-        /// TalkerChanged is not detached here, so it keeps firing after deactivation and adds
-        /// another handler on each activation.
-        /// </summary>
         public void OnDeactivate()
         {
             _pttOverRtp.GroupChanged -= PttOverRtp_GroupChanged;
@@ -112,6 +108,7 @@ namespace HeadExtension.Core.ViewModels
             _emergencyService.EmergencyCallStarted -= OnEmergencyCallStarted;
             _emergencyService.EmergencySupportChanged -= EmergencyServiceEmergencySupportChanged;
             _permissionsService.AudioRecordPermissionGained -= OnAudioPermissionGained;
+            _pttOverRtp.TalkerChanged -= OnTalkerChanged;
         }
 
         private void EmergencyServiceEmergencySupportChanged(object sender, EventArgs e)
