@@ -104,7 +104,9 @@ namespace RemoteApp.Forms.Droid {
                 // Finish activity when call ends
                 _pttOverRtp = Injection.Resolve<IPttOverRtp>();
                 // Attached only when a call is active and the screen is locked; OnCallStateChanged
-                // detaches it once the call ends.
+                // detaches it once the call ends, and OnDestroy if the activity goes first. A
+                // handler left from an earlier start is taken off, so it is attached once.
+                _pttOverRtp.CallStateChanged -= OnCallStateChanged;
                 _pttOverRtp.CallStateChanged += OnCallStateChanged;
             }
 
@@ -148,6 +150,9 @@ namespace RemoteApp.Forms.Droid {
         }
 
         protected override void OnDestroy() {
+            if (_pttOverRtp != null) {
+                _pttOverRtp.CallStateChanged -= OnCallStateChanged;
+            }
             base.OnDestroy();
         }
 

@@ -33,7 +33,7 @@ namespace RemoteApp.Forms.Droid.Services
 
       audioManager.Mode = Mode.Normal;
       audioManager.SpeakerphoneOn = sharedEditablePreferences.UseSpeakerphone;
-      var minBufferSize = AudioTrack.GetMinBufferSize(8000, ChannelOut.Mono, global::Android.Media.Encoding.Pcm16bit);
+      var minBufferSize = AudioTrack.GetMinBufferSize(_rtpAudioSettings.SampleRate, ChannelOut.Mono, global::Android.Media.Encoding.Pcm16bit);
       // Pcm16bit uses two bytes per sample, so a 640-byte minimum gives 320 samples per write.
       _buffer = new short[minBufferSize / 2];
 

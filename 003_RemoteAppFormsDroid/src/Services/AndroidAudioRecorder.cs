@@ -25,7 +25,8 @@ namespace RemoteApp.Forms.Droid.Services
         {
             var minBufferSize = AudioRecord.GetMinBufferSize(_rtpAudioSettings.SampleRate, ChannelIn.Mono, Encoding.Pcm16bit);
             // Created anew on every Start with the smallest buffer the device allows for this
-            // rate.
+            // rate; the previous recorder is released first.
+            _audioRecord?.Release();
             _audioRecord = new AudioRecord(AudioSource.VoiceCommunication, _rtpAudioSettings.SampleRate, ChannelIn.Mono, Encoding.Pcm16bit, minBufferSize);
             _audioRecord.StartRecording();
         }

@@ -68,8 +68,8 @@ namespace RemoteApp.Forms.Droid.Services
         /// </summary>
         public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
         {
-            // The action is compared before anything else, so an intent with no action fails here.
-            if (intent.Action.Equals(StartActionKey))
+            // A sticky restart delivers a null intent, which matches no action and does nothing.
+            if (intent?.Action == StartActionKey)
             {
                 // A repeated START request is ignored, so the locks are acquired and the call
                 // events subscribed only once per running instance.
@@ -78,22 +78,22 @@ namespace RemoteApp.Forms.Droid.Services
                     OnStart();
                 }
             }
-            else if (intent.Action.Equals(ShowIncommingCallActionKey))
+            else if (intent?.Action == ShowIncommingCallActionKey)
             {
                 ApplicationContext.StartActivity(BuildIntentToShowMainActivity());
                 ClearNotification();
             }
-            else if (intent.Action.Equals(AcceptCallActionKey))
+            else if (intent?.Action == AcceptCallActionKey)
             {
                 ApplicationContext.StartActivity(BuildIntentToShowMainActivity());
-                // Only the start action sets _pttOverRtp, so the accept and reject actions rely on
-                // the service having been started first.
-                _pttOverRtp.AcceptIndividualCall();
+                // Only the start action sets _pttOverRtp; in a service made anew without it there
+                // is no call to accept or reject.
+                _pttOverRtp?.AcceptIndividualCall();
                 ClearNotification();
             }
-            else if (intent.Action.Equals(RejectCallActionKey))
+            else if (intent?.Action == RejectCallActionKey)
             {
-                _pttOverRtp.RejectIndividualCall();
+                _pttOverRtp?.RejectIndividualCall();
                 ClearNotification();
             }
 
@@ -202,7 +202,7 @@ namespace RemoteApp.Forms.Droid.Services
                  .SetSound(null)
                  .SetSmallIcon(Resource.Drawable.notificationicon)
                  .SetLargeIcon(BitmapFactory.DecodeResource(Application.Context.Resources, Resource.Drawable.Icon))
-                 .SetDefaults(NotificationCompat.DefaultSound | NotificationCompat.DefaultVibrate);
+                 .SetDefaults(0);
    
             _notification = builder.Build();
 
@@ -312,10 +312,11 @@ namespace RemoteApp.Forms.Droid.Services
 
         /// <summary>
         /// Only the call notification is cancelled; the foreground notification stays while the
-        /// service runs.
+        /// service runs. A service made anew by a notification action has no manager yet.
         /// </summary>
         private void ClearNotification()
         {
+            CreateNotificationChannel();
             _manager.Cancel(IndividualCallNotificationId);
         }
 
@@ -361,14 +362,18 @@ namespace RemoteApp.Forms.Droid.Services
         }
 
         /// <summary>
-        /// Unsubscribing assumes OnStart ran, because _pttOverRtp is assigned only there.
+        /// _pttOverRtp is assigned only by OnStart, so a service started by another action has
+        /// nothing to unsubscribe.
         /// </summary>
         public override void OnDestroy()
         {
             _wakeLock?.Release();
             _wifiLock?.Release();
-            _pttOverRtp.IncomingCall -= OnIncomingCall;
-            _pttOverRtp.CallStateChanged -= OnCallStateChanged;
+            if (_pttOverRtp != null)
+            {
+                _pttOverRtp.IncomingCall -= OnIncomingCall;
+                _pttOverRtp.CallStateChanged -= OnCallStateChanged;
+            }
             base.OnDestroy();
         }
 

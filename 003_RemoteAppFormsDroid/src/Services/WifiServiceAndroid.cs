@@ -12,7 +12,7 @@ namespace RemoteApp.Forms.Droid.Services
 {
     /// <summary>
     /// Follows every network through one callback registered in the constructor and binds the whole
-    /// process to the most recent Wi-Fi network.
+    /// process to the most recent Wi-Fi network until that network is lost.
     /// </summary>
     public class WifiServiceAndroid : ConnectivityManager.NetworkCallback, IWifiService
     {
@@ -77,6 +77,34 @@ namespace RemoteApp.Forms.Droid.Services
 
                 await UpdateGatewayAddress();
             }
+        }
+
+        /// <summary>
+        /// When the bound Wi-Fi network is lost, the process is unbound so its sockets use the
+        /// remaining default network, and the gateway address is read again.
+        /// </summary>
+        public override async void OnLost(Network network)
+        {
+            base.OnLost(network);
+            if (_currentBoundNetwork?.NetworkHandle != network.NetworkHandle)
+            {
+                return;
+            }
+
+            _currentBoundNetwork = null;
+
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
+            {
+                _connectivityManager.BindProcessToNetwork(null);
+            }
+            else
+            {
+                ConnectivityManager.SetProcessDefaultNetwork(null);
+            }
+
+            _messenger.Send(new NetworkChangedMessage(this));
+
+            await UpdateGatewayAddress();
         }
 
         private async Task UpdateGatewayAddress()
