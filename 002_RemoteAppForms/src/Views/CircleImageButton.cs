@@ -207,8 +207,10 @@ namespace RemoteApp.Forms.Views
             // is drawn darker by the mask below.
             var offset = _currentFingerId == null ? _shadowOffset : 0;
             // A new drop-shadow filter is built on every paint, because the offset depends on the
-            // pressed state.
+            // pressed state; the previous one is released once the new one is set.
+            var previousFilter = _paint.ImageFilter;
             _paint.ImageFilter = SKImageFilter.CreateDropShadow(0, offset, _shadowBlur, _shadowBlur, shadowColor, SKDropShadowImageFilterShadowMode.DrawShadowAndForeground);
+            previousFilter?.Dispose();
 
             canvas.Translate(this.CanvasSize.Width / 2, this.CanvasSize.Height / 2);
 

@@ -15,8 +15,8 @@ namespace RemoteApp.Forms.Views
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			// Passes the value back unchanged rather than inverting it again.
-			return value;
+			// Inverted again, so a two-way binding writes the source's own sense back.
+			return !(bool)value;
 		}
 
 	}

@@ -254,6 +254,7 @@ namespace RemoteApp.Forms.Views
 				if (value == null)
 				{
 					_lineTop = "";
+					InvalidateSurface();
 					return;
 				}
 
@@ -279,10 +280,13 @@ namespace RemoteApp.Forms.Views
 			var matrix = canvas.TotalMatrix;
 			var shadowColor = new SKColor(0, 0, 0, 77);
 
+			// The filter made on the previous paint is released once the new one is set.
+			var previousFilter = _paint.ImageFilter;
 			_paint.ImageFilter = SKImageFilter.CreateDropShadow(
 				0, _shadowOffset,
 				_shadowBlur, _shadowBlur,
 				shadowColor);
+			previousFilter?.Dispose();
 
 
 			_paint.Color = _circleColor.ToSKColor();
