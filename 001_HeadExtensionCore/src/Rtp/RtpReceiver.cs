@@ -23,7 +23,6 @@ namespace HeadExtension.Core.Rtp
         private readonly ManualResetEvent _ready;
         private bool _started;
         private CancellationTokenSource _audioThreadCancellationTokenSource = new CancellationTokenSource();
-        private int _port;
         private readonly short[] _silence;
         private int _noPacketsCount;
         private byte[] _buffer = new byte[256];
@@ -62,7 +61,6 @@ namespace HeadExtension.Core.Rtp
         /// </summary>
         public async Task Start(int port)
         {
-            _port = port;
             _client.Start(port);
             _ready.Set();
 
