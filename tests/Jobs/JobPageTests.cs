@@ -82,7 +82,7 @@ namespace HeadExtension.Tests
         /// </summary>
         private static string FirstParagraph(string resource)
         {
-            var html = File.ReadAllText(Path.Combine(JobRig.RepoRoot, "002_RemoteAppForms", "src", "Resources", resource));
+            var html = File.ReadAllText(Path.Combine(JobRig.RepoRoot, "RemoteApp.Forms", "Resources", resource));
             var paragraph = Regex.Match(html, "<p>(.*?)</p>", RegexOptions.Singleline).Groups[1].Value;
             return Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(paragraph, "<[^>]*>", "")), @"\s+", " ").Trim();
         }
