@@ -1,5 +1,5 @@
-// Stands in for the Android head's device services (003_RemoteAppFormsDroid/src/Services and AndroidInjection):
-// microphone and speaker as files, Wi-Fi gateway and platform from the host's settings, drawables from 003's
+// Stands in for the Android head's device services (RemoteApp.Forms.Droid/Services and AndroidInjection):
+// microphone and speaker as files, Wi-Fi gateway and platform from the host's settings, drawables from the Android head's
 // Resources folder, and the same registrations and logger as AndroidInjection.
 using System;
 using System.Diagnostics;

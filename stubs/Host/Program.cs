@@ -27,7 +27,7 @@ namespace Host
         public bool MicrophoneWithheld { get; set; }
 
         /// <summary>
-        /// The Android head's folder (003_RemoteAppFormsDroid), for its drawables and assets.
+        /// The Android head's folder (RemoteApp.Forms.Droid), for its drawables and assets.
         /// </summary>
         public string DroidFolder { get; } = FindDroidFolder();
 
@@ -37,14 +37,14 @@ namespace Host
             {
                 for (var folder = new DirectoryInfo(start); folder != null; folder = folder.Parent)
                 {
-                    var candidate = Path.Combine(folder.FullName, "003_RemoteAppFormsDroid");
+                    var candidate = Path.Combine(folder.FullName, "RemoteApp.Forms.Droid");
                     if (Directory.Exists(candidate))
                     {
                         return candidate;
                     }
                 }
             }
-            return Path.Combine(Directory.GetCurrentDirectory(), "003_RemoteAppFormsDroid");
+            return Path.Combine(Directory.GetCurrentDirectory(), "RemoteApp.Forms.Droid");
         }
 
         public static HostSettings Parse(string[] args)

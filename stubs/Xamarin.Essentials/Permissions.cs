@@ -5,7 +5,7 @@ namespace Xamarin.Essentials
 {
     public enum PermissionStatus
     {
-        // The served enum's values, which 002 compiled in.
+        // The served enum's values, which RemoteApp.Forms compiled in.
         Denied = 1,
         Granted = 3
     }

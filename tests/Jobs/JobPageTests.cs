@@ -78,7 +78,7 @@ namespace HeadExtension.Tests
         }
 
         /// <summary>
-        /// The first paragraph of one of 002's HTML resources, as text.
+        /// The first paragraph of one of RemoteApp.Forms' HTML resources, as text.
         /// </summary>
         private static string FirstParagraph(string resource)
         {
