@@ -116,7 +116,7 @@ namespace HeadExtension.Core.Services
 
             if (ratioToMax < _gain)
             {
-                _gain -= (_gain - ratioToMax)*(float)GainReductionRate;
+                _gain -= (_gain - ratioToMax)*GainReductionRate;
             }
 
             // never reduce

@@ -227,7 +227,7 @@ namespace HeadExtension.Core.Services
             }
         }
 
-        private void SessionObserveFail(CoapClient.FailReason response, string uri)
+        private void SessionObserveFail(CoapClient.FailReason failReason, string uri)
         {
             // Failures from an observer for a session that is no longer current are ignored so
             // they cannot clear the observer of the new session.
@@ -235,51 +235,51 @@ namespace HeadExtension.Core.Services
             {
                 return;
             }
-            _logger.Debug("Session Observer Failed: " + response.ToString());
+            _logger.Debug("Session Observer Failed: " + failReason.ToString());
             _sessionObserver = null;
         }
 
-        private void TalkerObserveFail(CoapClient.FailReason response, string uri)
+        private void TalkerObserveFail(CoapClient.FailReason failReason, string uri)
         {
             if (uri != _sessionUri)
             {
                 return;
             }
-            _logger.Debug("Talker Observer Failed: " + response.ToString());
+            _logger.Debug("Talker Observer Failed: " + failReason.ToString());
             _talkerObserver = null;
         }
 
-        private void TalkObserveFail(CoapClient.FailReason response)
+        private void TalkObserveFail(CoapClient.FailReason failReason)
         {
-            _logger.Debug("Talk Observer Failed: " + response.ToString());
+            _logger.Debug("Talk Observer Failed: " + failReason.ToString());
             _talkObserver = null;
         }
 
-        private void SessionsActiveObserveFail(CoapClient.FailReason response)
+        private void SessionsActiveObserveFail(CoapClient.FailReason failReason)
         {
-            _logger.Debug("Sessions Active Observer Failed: " + response.ToString());
+            _logger.Debug("Sessions Active Observer Failed: " + failReason.ToString());
             _sessionsActiveObserver = null;
             _sessionUri = "";
         }
 
-        private void EmergencyObserveFail(CoapClient.FailReason response)
+        private void EmergencyObserveFail(CoapClient.FailReason failReason)
         {
-            _logger.Debug("Emergency Observer Failed: " + response.ToString());
+            _logger.Debug("Emergency Observer Failed: " + failReason.ToString());
             _emergencyObserver = null;
         }
 
-        private void CommsObserveFail(CoapClient.FailReason response)
+        private void CommsObserveFail(CoapClient.FailReason failReason)
         {
-            _logger.Debug("Comms Observer Failed: " + response.ToString());
+            _logger.Debug("Comms Observer Failed: " + failReason.ToString());
             _commsObserver = null;
 
             // If the observer for the comms is lost, then the comms selectors must also have been lost
             _commsSelectorUri = "";
             _commsSelectorInfo = null;
         }
-        private void CommsSelectorObserveFail(CoapClient.FailReason response)
+        private void CommsSelectorObserveFail(CoapClient.FailReason failReason)
         {
-            _logger.Debug("Comms Selector Failed: " + response.ToString());
+            _logger.Debug("Comms Selector Failed: " + failReason.ToString());
             _commsSelectorObserver = null;
             _commsSelectorInfo = null;
         }
@@ -311,9 +311,9 @@ namespace HeadExtension.Core.Services
                 {
                     SessionResponse(response, uri);
                 },
-                response =>
+                failReason =>
                 {
-                    SessionObserveFail(response, uri);
+                    SessionObserveFail(failReason, uri);
                 });
         }
         private async Task ObserveTalker(string uri)
@@ -331,9 +331,9 @@ namespace HeadExtension.Core.Services
                 {
                     TalkerResponse(response, uri);
                 },
-                response =>
+                failReason =>
                 {
-                    TalkerObserveFail(response, uri);
+                    TalkerObserveFail(failReason, uri);
                 });
         }
 
@@ -417,7 +417,7 @@ namespace HeadExtension.Core.Services
                     DestinationAddress = new CallMessages.Address(sessionInfo.To?.Label, sessionInfo.To?.Uris, sessionInfo.To?.Reach == Reach.Unicast ? IdentType.Individual : IdentType.Group),
                     SourceAddress = new CallMessages.Address(sessionInfo.From?.Label, sessionInfo.From?.Uris, sessionInfo.From?.Reach == Reach.Unicast ? IdentType.Individual : IdentType.Group),
                     OriginatedLocally = sessionInfo.OriginatedLocally,
-                    NeedsAccepting = sessionInfo.Status == 180
+                    NeedsAccepting = status == SipStatusCode.Ringing
                 };
                 // A locally originated call that is still ringing is our own outgoing call, so no
                 // invite is raised for it.
@@ -995,24 +995,24 @@ namespace HeadExtension.Core.Services
                 {
                     case TalkType.Start:
                         {
-                            var talkStatus = new TalkInfo() { SsrcIdentifier = talk.SsrcIdentifier };
+                            var talkInfo = new TalkInfo() { SsrcIdentifier = talk.SsrcIdentifier };
                             var resp = await SendRequest(
                                 Method.PUT,
                                 _talkBaseUri + _talkIntentUri,
                                 timeoutMs: _timeoutMs,
-                                setOptions: request => { request.Payload = _protobufConvert.ToProtobuf(talkStatus); },
+                                setOptions: request => { request.Payload = _protobufConvert.ToProtobuf(talkInfo); },
                                 requiresConnection: true,
                                 caller: "TalkStart");
                             return resp != null && (resp.StatusCode == StatusCode.Created || resp.StatusCode == StatusCode.Changed);
                         }
                     case TalkType.End:
                         {
-                            var talkStatus = new TalkInfo() { SsrcIdentifier = talk.SsrcIdentifier };
+                            var talkInfo = new TalkInfo() { SsrcIdentifier = talk.SsrcIdentifier };
                             var resp = await SendRequest(
                                 Method.DELETE,
                                 _talkBaseUri + _talkIntentUri,
                                 timeoutMs: _timeoutMs,
-                                setOptions: request => { request.Payload = _protobufConvert.ToProtobuf(talkStatus); },
+                                setOptions: request => { request.Payload = _protobufConvert.ToProtobuf(talkInfo); },
                                 requiresConnection: true,
                                 caller: "TalkEnd");
                             return resp != null && resp.StatusCode == StatusCode.Deleted;
@@ -1105,9 +1105,9 @@ namespace HeadExtension.Core.Services
                 return false;
             }
 
-            var myRadioControl =
+            var radioControlInfo =
                 _protobufConvert.FromProtobuf<HxRadioControlInfo>(resp.Payload);
-            _radioControlBaseUri = $"coap://{_unifyVehicleAddress}:{myRadioControl.CoapPort}";
+            _radioControlBaseUri = $"coap://{_unifyVehicleAddress}:{radioControlInfo.CoapPort}";
 
             return true;
         }
@@ -1131,9 +1131,9 @@ namespace HeadExtension.Core.Services
                 return false;
             }
 
-            var myRoot =
+            var hxInfo =
                 _protobufConvert.FromProtobuf<HxInfo>(resp.Payload);
-            _radioName = myRoot.Name;
+            _radioName = hxInfo.Name;
 
             return true;
         }
@@ -1157,10 +1157,10 @@ namespace HeadExtension.Core.Services
                 return false;
             }
 
-            var myRoot =
+            var registrationInfo =
                 _protobufConvert.FromProtobuf<RegistrationInfo>(resp.Payload);
 
-            RtpPort?.Invoke(this, new EventArgs<int>((int)myRoot.SendRtp));
+            RtpPort?.Invoke(this, new EventArgs<int>((int)registrationInfo.SendRtp));
             return true;
         }
 
@@ -1324,8 +1324,7 @@ namespace HeadExtension.Core.Services
 
             if (resp.StatusCode == StatusCode.Content)
             {
-                var myRoot = _protobufConvert.FromProtobuf<T>(resp.Payload);
-                retval.Payload = myRoot;
+                retval.Payload = _protobufConvert.FromProtobuf<T>(resp.Payload);
             }
             return retval;
         }

@@ -149,8 +149,8 @@ namespace HeadExtension.Core.Services
 
                     // The command being accepted is not enough; this waits up to 10 seconds for
                     // the radio to actually report the new group.
-                    var stillWaiting = await groupChangedSemaphore.WaitAsync(10000);
-                    if (!stillWaiting)
+                    var groupChanged = await groupChangedSemaphore.WaitAsync(10000);
+                    if (!groupChanged)
                     {
                         GroupItemModel groupItemModelTimeout = null;
                         if (this._radioCommandService.CurrentRadioId != null)
@@ -158,10 +158,10 @@ namespace HeadExtension.Core.Services
                             groupItemModelTimeout = _groupsProvider.GetGroup(groupId, zoneId, this._radioCommandService.CurrentRadioId);
                         }
                         RaiseError(string.Format(Properties.Resources.FailedToChangeTo, groupItemModelTimeout?.Name));
-                        _logger.Warning($"Gave up waiting for channel change after {10000} ms");
+                        _logger.Warning("Gave up waiting for channel change after 10000 ms");
                     }
 
-                    return stillWaiting;
+                    return groupChanged;
                 }
             }
             finally
@@ -493,14 +493,14 @@ namespace HeadExtension.Core.Services
 
                     if (invite.NeedsAccepting)
                     {
-                        Action onInviteAccepted = () =>
+                        Action raiseIncomingCall = () =>
                         {
                             // Runs after the state changes to IncomingNeedsAnswering, so listeners
                             // see that state when they show the incoming call.
                             IncomingCall?.Invoke(this, new IncomingCallEventArgs(identType, e.Data?.SourceAddress?.Label, e.Data?.SourceAddress?.Identities ?? new string[] { }));
                         };
 
-                        return (CallState.IncomingNeedsAnswering, onInviteAccepted);
+                        return (CallState.IncomingNeedsAnswering, raiseIncomingCall);
                     }
                     else
                     {
@@ -650,10 +650,10 @@ namespace HeadExtension.Core.Services
             lock (_stateLock)
             {
                 var oldState = _callState;
-                var (newState, sideffect) = changeStateCallback(oldState);
+                var (newState, sideEffect) = changeStateCallback(oldState);
                 if (newState == oldState)
                 {
-                    sideffect();
+                    sideEffect();
                     return;
                 }
 
@@ -665,7 +665,7 @@ namespace HeadExtension.Core.Services
                 }
                 CallStateChanged?.Invoke(this, EventArgs.Empty);
                 _messenger.Send(new CallStateChangeMessage(this, _callState));
-                sideffect();
+                sideEffect();
             }
         }
 
@@ -723,8 +723,7 @@ namespace HeadExtension.Core.Services
                 // GetLocalPort returns text; a value that is not a number throws FormatException,
                 // which is not caught here.
                 _localPort = Int32.Parse(_audio.GetLocalPort());
-                var serialNumber = _editablePreferences.DeviceName;
-                await _radioCommandService.Connect(ipAddress, COMMAND_PORT, _localPort, serialNumber);
+                await _radioCommandService.Connect(ipAddress, COMMAND_PORT, _localPort, _editablePreferences.DeviceName);
             }
             catch (System.IO.IOException e)
             {
