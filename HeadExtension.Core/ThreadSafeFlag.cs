@@ -11,15 +11,15 @@ namespace HeadExtension.Core
     {
         const int TrueValue = 1;
         const int FalseValue = 0;
-        int _backingValue = 0;
+        int _backingValue = FalseValue;
 
         const string _warningMessage = "Use explicit BoolValue property";
 
         public bool BoolValue
         {
-            // Compare-and-swap of 0 with 0 never changes the value, so this works as an atomic
+            // Compare-and-swap of false with false never changes the value, so this works as an atomic
             // read of the current value.
-            get => Interlocked.CompareExchange(ref _backingValue, 0, 0) != 0;
+            get => Interlocked.CompareExchange(ref _backingValue, FalseValue, FalseValue) != FalseValue;
             set
             {
                 if (value)

@@ -23,13 +23,13 @@ namespace HeadExtension.Core.Protobuf
             }
         }
 
-        public byte[] ToProtobuf<T>(T type)
+        public byte[] ToProtobuf<T>(T value)
         {
             lock (_serializerLock)
             {
                 using (var stream = new MemoryStream())
                 {
-                    Serializer.Serialize(stream, type);
+                    Serializer.Serialize(stream, value);
                     return stream.ToArray();
                 }
             }

@@ -204,9 +204,7 @@ namespace HeadExtension.Core.Rtp
                 return (null, _silence);
             }
 
-            var buffer = entry.DecodedAudio;
-
-            return (entry, buffer);
+            return (entry, entry.DecodedAudio);
         }
 
         private async Task AudioThreadWorker(CancellationToken token)

@@ -72,7 +72,7 @@ namespace HeadExtension.Core.Rtp
                 }
                 catch(UdpClientException e)
                 {
-                    _logger.Warning($"Failed to connect to RtpSender UdpSocket {e.Message} retrying in {1000} ms");
+                    _logger.Warning($"Failed to connect to RtpSender UdpSocket {e.Message} retrying in 1000 ms");
                     await Task.Delay(1000);
                 }
             }

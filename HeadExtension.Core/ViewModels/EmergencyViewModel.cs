@@ -24,7 +24,7 @@ namespace HeadExtension.Core.ViewModels
         private string _emergencyDuration = "";
         
         private CallState _callState;
-        private readonly IMessenger _mvxMessenger;
+        private readonly IMessenger _messenger;
         private readonly IPttOverRtp _pttOverRtp;
         private readonly IPermissionsService _permissionsService;
         private readonly IEmergencyService _emergencyService;
@@ -37,7 +37,7 @@ namespace HeadExtension.Core.ViewModels
         public string TopText { get; set; } = "";
         
         public EmergencyViewModel(IEmergencyService emergencyService,
-            IMessenger mvxMessenger,
+            IMessenger messenger,
             IPttOverRtp pttOverRtp,
             IPermissionsService permissionsService,
             INavigationService navigationService,
@@ -46,7 +46,7 @@ namespace HeadExtension.Core.ViewModels
             ILogger logger)
             : base(navigationService)
         {
-            _mvxMessenger = mvxMessenger;
+            _messenger = messenger;
             _pttOverRtp = pttOverRtp;
             _permissionsService = permissionsService;
             _emergencyService = emergencyService;
@@ -57,7 +57,7 @@ namespace HeadExtension.Core.ViewModels
 
             // The message subscription and both service events stay attached until CleanUp runs,
             // so every owner has to call CleanUp when the screen goes away.
-            _mvxMessenger.Subscribe<CallStateChangeMessage>(this, async (args) => await CallStateChanged(args));
+            _messenger.Subscribe<CallStateChangeMessage>(this, async (args) => await CallStateChanged(args));
 
             _emergencyService.EmergencyCallEnded += OnEmergencyEnded;
 
@@ -67,10 +67,9 @@ namespace HeadExtension.Core.ViewModels
 
         private void OnEmergencyCallDurationChanged(object sender, EventArgs e)
         {
-            var emergencyDuration = _emergencyService.EmergencyDuration;
             // The duration is shown as minutes and seconds only. For example, 75 seconds shows as
             // "01:15" and 61 minutes shows as "01:00", because the hours part is dropped.
-            EmergencyDuration = emergencyDuration.ToString("mm\\:ss");
+            EmergencyDuration = _emergencyService.EmergencyDuration.ToString("mm\\:ss");
         }
         
         public async Task Start()
@@ -104,9 +103,9 @@ namespace HeadExtension.Core.ViewModels
             set => SetProperty(ref _emergencyDuration, value);
         }
 
-        public IAsyncCommand<object> PttUp => new AsyncCommand<object>((p) => DoTouchAction(TouchType.Up, true), $"{nameof(PttUp)}", _logger);
+        public IAsyncCommand<object> PttUp => new AsyncCommand<object>((p) => DoTouchAction(TouchType.Up, true), nameof(PttUp), _logger);
 
-        public IAsyncCommand<object> PttDown => new AsyncCommand<object>((p) => DoTouchAction(TouchType.Down, true), $"{nameof(PttDown)}", _logger);
+        public IAsyncCommand<object> PttDown => new AsyncCommand<object>((p) => DoTouchAction(TouchType.Down, true), nameof(PttDown), _logger);
 
         private Task CallStateChanged(CallStateChangeMessage state)
         {
@@ -168,7 +167,7 @@ namespace HeadExtension.Core.ViewModels
             bool recordAudioAllowed = await _permissionsService.AudioRecordAllowedAsync();
             if (!recordAudioAllowed)
             {
-                _mvxMessenger.Send(new ErrorMessage(this,Resources.AudioRecordPermissionRequired));
+                _messenger.Send(new ErrorMessage(this,Resources.AudioRecordPermissionRequired));
                 return;
             }
             
@@ -196,10 +195,10 @@ namespace HeadExtension.Core.ViewModels
         {
             _emergencyService.EmergencyCallEnded -= OnEmergencyEnded;
             _emergencyService.EmergencyCallDurationChanged -= OnEmergencyCallDurationChanged;
-            _mvxMessenger.Unsubscribe<CallStateChangeMessage>(this);
+            _messenger.Unsubscribe<CallStateChangeMessage>(this);
         }
         
-        public IAsyncCommand<object> EndCallAction => new AsyncCommand<object>((p) => ConfirmEndCall(), $"{nameof(EndCall)}", _logger);
+        public IAsyncCommand<object> EndCallAction => new AsyncCommand<object>((p) => ConfirmEndCall(), nameof(EndCall), _logger);
 
         private async Task ConfirmEndCall()
         {

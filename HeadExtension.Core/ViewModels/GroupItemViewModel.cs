@@ -83,7 +83,7 @@ namespace HeadExtension.Core.ViewModels
             set
             {
                 SetProperty(ref _isFavourited, value);
-                OnPropertyChanged($"{nameof(FavouriteBtnText)}");
+                OnPropertyChanged(nameof(FavouriteBtnText));
             }
         }
 

@@ -144,7 +144,7 @@ namespace HeadExtension.Core.ViewModels
         }
 
         public virtual IAsyncCommand<GroupItemViewModel> ItemSelectedCommand =>
-            new AsyncCommand<GroupItemViewModel>(SetSelectedItem, $"{nameof(SetSelectedItem)}", _logger);
+            new AsyncCommand<GroupItemViewModel>(SetSelectedItem, nameof(SetSelectedItem), _logger);
 
         private void PullGroups()
         {

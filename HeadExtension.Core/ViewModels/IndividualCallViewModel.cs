@@ -16,7 +16,7 @@ namespace HeadExtension.Core.ViewModels
     public class IndividualCallViewModel : BaseViewModel
     {
         private readonly IUserInteraction _confirmUserInteraction;
-        private readonly IMessenger _mvxMessenger;
+        private readonly IMessenger _messenger;
         private readonly IPermissionsService _permissionsService;
         private readonly IPttOverRtp _pttOverRtp;
         private readonly IColorsService _colorsService;
@@ -47,13 +47,13 @@ namespace HeadExtension.Core.ViewModels
         {
             _pttOverRtp = pttOverRtp;
             _permissionsService = permissionsService;
-            _mvxMessenger = messenger;
+            _messenger = messenger;
             _confirmUserInteraction = confirmUserInteraction;
             _colorsService = colorsService;
 
             _pttColorDark = _colorsService.DarkGreen;
             _pttColorLight = _colorsService.LightGreen;
-            _mvxMessenger.Subscribe<CallStateChangeMessage>(this, async (args) => await CallStateChanged(args));
+            _messenger.Subscribe<CallStateChangeMessage>(this, async (args) => await CallStateChanged(args));
 
             _logger = logger;
         }
@@ -64,7 +64,7 @@ namespace HeadExtension.Core.ViewModels
         /// </summary>
         public void Stop()
         {
-            _mvxMessenger.Unsubscribe<CallStateChangeMessage>(this);
+            _messenger.Unsubscribe<CallStateChangeMessage>(this);
         }
 
         public bool Transmitting
@@ -107,10 +107,10 @@ namespace HeadExtension.Core.ViewModels
 
         public IAsyncCommand<TouchType> PttTouchAction =>
             new AsyncCommandValueType<TouchType>((touchType) => DoTouchAction(touchType, true),
-                $"{nameof(PttTouchAction)}", _logger);
+                nameof(PttTouchAction), _logger);
 
         public IAsyncCommand<object> EndCallAction =>
-            new AsyncCommand<object>((p) => ConfirmEndCall(), $"{nameof(EndCallAction)}", _logger);
+            new AsyncCommand<object>((p) => ConfirmEndCall(), nameof(EndCallAction), _logger);
 
         /// <summary>
         /// async void, so Start returns at the first await, and the caller cannot wait for the
@@ -137,8 +137,7 @@ namespace HeadExtension.Core.ViewModels
             
             // The other party's name is shown if there is one, otherwise their first identity,
             // otherwise an empty string.
-            var name = !string.IsNullOrEmpty(currentIndividual.Name) ? currentIndividual.Name : currentIndividual.Identities?.FirstOrDefault() ?? string.Empty;
-            Caller = name;
+            Caller = !string.IsNullOrEmpty(currentIndividual.Name) ? currentIndividual.Name : currentIndividual.Identities?.FirstOrDefault() ?? string.Empty;
         }
 
         public void CleanUp()
@@ -210,9 +209,9 @@ namespace HeadExtension.Core.ViewModels
             }
         }
 
-        public IAsyncCommand<object> PttUp => new AsyncCommand<object>((p) => DoTouchAction(TouchType.Up, true), $"{nameof(PttUp)}", _logger);
+        public IAsyncCommand<object> PttUp => new AsyncCommand<object>((p) => DoTouchAction(TouchType.Up, true), nameof(PttUp), _logger);
 
-        public IAsyncCommand<object> PttDown => new AsyncCommand<object>((p) => DoTouchAction(TouchType.Down, true), $"{nameof(PttDown)}", _logger);
+        public IAsyncCommand<object> PttDown => new AsyncCommand<object>((p) => DoTouchAction(TouchType.Down, true), nameof(PttDown), _logger);
 
         private async Task DoTouchAction(TouchType touchType, bool pttButton)
         {
@@ -221,7 +220,7 @@ namespace HeadExtension.Core.ViewModels
             bool recordAudioAllowed = await _permissionsService.AudioRecordAllowedAsync();
             if (!recordAudioAllowed)
             {
-                _mvxMessenger.Send(new ErrorMessage(this,Resources.AudioRecordPermissionRequired));
+                _messenger.Send(new ErrorMessage(this,Resources.AudioRecordPermissionRequired));
                 return;
             }
             
