@@ -89,12 +89,12 @@ namespace RemoteApp.Forms.Views
             // than the whole canvas, and it uses only the width.
             var radius = this.CanvasSize.Width / 2 - _shadowRadius;
 
-            var xc = normalisedLocation.X - center.X;
-            var yc = normalisedLocation.Y - center.Y;
-            float RsqHit = xc * xc + yc * yc;
-            float rad = radius * radius;
+            var distanceX = normalisedLocation.X - center.X;
+            var distanceY = normalisedLocation.Y - center.Y;
+            float distanceSquared = distanceX * distanceX + distanceY * distanceY;
+            float radiusSquared = radius * radius;
 
-            return RsqHit <= rad;
+            return distanceSquared <= radiusSquared;
         }
 
         public void OnTouchEffectAction(object sender, TouchActionEventArgs args)
@@ -141,7 +141,7 @@ namespace RemoteApp.Forms.Views
         {
             base.OnPaintSurface(e);
 
-            // _initiated is never set in the shown code, so Init runs on every paint and reloads
+            // _initiated is never set, so Init runs on every paint and reloads
             // the image each time.
             if (!_initiated)
             {
@@ -226,7 +226,7 @@ namespace RemoteApp.Forms.Views
 
             // The icon is inset 8 dp on each side within the circle. For example, a 100 px radius
             // with 2 px per dp gives a 200 − 32 = 168 px square.
-            var size = (float)downScaledRadius * 2 - DpToPx(16); // analogue to padding: 8;
+            var size = downScaledRadius * 2 - DpToPx(16); // analogue to padding: 8;
 
             var width = size;
             var height = size;

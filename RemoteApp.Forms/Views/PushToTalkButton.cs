@@ -129,15 +129,15 @@ namespace RemoteApp.Forms.Views
 			var point = new SKPoint(
 				(float) (CanvasSize.Width * location.X / Width),
 				(float) (CanvasSize.Height * location.Y / Height));
-			var center = new SKPoint((float) CanvasSize.Width / 2, (float) CanvasSize.Height / 2);
+			var center = new SKPoint(CanvasSize.Width / 2, CanvasSize.Height / 2);
 			var radius = CanvasSize.Width / 2f - _shadowRadius;
 			var distanceX = point.X - center.X;
 			var distanceY = point.Y - center.Y;
-			var distance = distanceX * distanceX + distanceY * distanceY;
+			var distanceSquared = distanceX * distanceX + distanceY * distanceY;
 			var radiusSquared = radius * radius;
 
 
-			return distance <= radiusSquared;
+			return distanceSquared <= radiusSquared;
 		}
 
 		public ICommand PttDownCommand
@@ -218,10 +218,10 @@ namespace RemoteApp.Forms.Views
 
 		public System.Drawing.Color CircleColor
 		{
-			get => (System.Drawing.Color) _circleColor;
+			get => _circleColor;
 			set
 			{
-				_circleColor = (Color) value;
+				_circleColor = value;
 				InvalidateSurface();
 			}
 		}

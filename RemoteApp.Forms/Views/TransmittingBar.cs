@@ -61,9 +61,9 @@ namespace RemoteApp.Forms.Views
             AnimateCircle(canvas, animationValue);
         }
 
-        private float ShiftAnimation(float ammount)
+        private float ShiftAnimation(float amount)
         {
-            var result = _animationValue + ammount;
+            var result = _animationValue + amount;
             if (result > 1000)
             {
                 result -= 1000;
@@ -73,13 +73,13 @@ namespace RemoteApp.Forms.Views
 
         private void AnimateCircle(SKCanvas canvas, float animationValue)
         {
-            // startY is used as the radius: rings grow from 100 dp to half the canvas width plus
-            // 20 dp, strokes widen from 3 to 20 dp, and alpha falls from 204 at 0 to 0 at 1000.
-            var startY = (CanvasSize.Width / 2f) + DpToPx(20);
-            var y = GetAnimationValue((DpToPx(200) / 2f), startY , animationValue);
-            var size = GetAnimationValue(DpToPx(3), DpToPx(20), animationValue);
-            var alpha = (float)GetAnimationValue(51, 255, animationValue);
-            DrawCircle(canvas, y, size, _circlePaint, (byte)(255-alpha));
+            // Rings grow from 100 dp to half the canvas width plus 20 dp, strokes widen from 3 to
+            // 20 dp, and alpha falls from 204 at 0 to 0 at 1000.
+            var maxRadius = (CanvasSize.Width / 2f) + DpToPx(20);
+            var radius = GetAnimationValue((DpToPx(200) / 2f), maxRadius , animationValue);
+            var strokeWidth = GetAnimationValue(DpToPx(3), DpToPx(20), animationValue);
+            var alpha = GetAnimationValue(51, 255, animationValue);
+            DrawCircle(canvas, radius, strokeWidth, _circlePaint, (byte)(255-alpha));
         }
 
         public static readonly BindableProperty AnimationOnProperty =
@@ -119,7 +119,7 @@ namespace RemoteApp.Forms.Views
             {
                 await Task.Delay(millis);
 
-                _animationValue += (float)(animationValuePerMillisecond * millis);
+                _animationValue += animationValuePerMillisecond * millis;
                 // Wraps the value so it stays in the range 0 to 1000.
                 _animationValue %= 1000;
                 InvalidateSurface();
@@ -134,12 +134,12 @@ namespace RemoteApp.Forms.Views
         private float GetAnimationValue(float min, float max, float animationValue)
         {
             //0 max 1000
-            float ammountToAddToMin;
+            float offset;
 
-            var ammountToAdd = max - min;
-            ammountToAddToMin = animationValue * ammountToAdd / 1000;
+            var range = max - min;
+            offset = animationValue * range / 1000;
 
-            return min + ammountToAddToMin;
+            return min + offset;
         }
 
         public static readonly BindableProperty AnimationColorProperty =
@@ -191,8 +191,7 @@ namespace RemoteApp.Forms.Views
             // CanvasSize is in pixels and Width in dp, so this is pixels per dp; a 1080 px canvas
             // on a 360 dp view gives 3.
             var pixelsPerDensityIndependentPixel = (CanvasSize.Width / Width);
-            float result = (float)(densityIndependentPixels * pixelsPerDensityIndependentPixel);
-            return result;
+            return (float)(densityIndependentPixels * pixelsPerDensityIndependentPixel);
         }
 
         //FOR TEST ANIMATION
