@@ -11,20 +11,20 @@ namespace RemoteApp.Forms.Services
     {
         /// <summary>
         /// A missing key throws, and a value that is not a Xamarin.Forms Color fails the cast. The
-        /// cast goes through the Forms Color to reach System.Drawing.Color.
+        /// Forms Color converts to System.Drawing.Color.
         /// </summary>
-        public System.Drawing.Color EmergencyLight => (System.Drawing.Color)(Color)Application.Current.Resources["EmergencyLight"];
-        public System.Drawing.Color EmergencyDark => (System.Drawing.Color)(Color)Application.Current.Resources["EmergencyDark"];
-        public System.Drawing.Color LightGrey => (System.Drawing.Color)(Color)Application.Current.Resources["LightGrey"];
-        public System.Drawing.Color DarkGrey => (System.Drawing.Color)(Color)Application.Current.Resources["DarkGrey"];
-        public System.Drawing.Color LightBlue => (System.Drawing.Color)(Color)Application.Current.Resources["LightBlue"];
-        public System.Drawing.Color DarkBlue => (System.Drawing.Color)(Color)Application.Current.Resources["DarkBlue"];
-        public System.Drawing.Color LightRed => (System.Drawing.Color)(Color)Application.Current.Resources["LightRed"];
-        public System.Drawing.Color DarkRed => (System.Drawing.Color)(Color)Application.Current.Resources["DarkRed"];
+        public System.Drawing.Color EmergencyLight => (Color)Application.Current.Resources["EmergencyLight"];
+        public System.Drawing.Color EmergencyDark => (Color)Application.Current.Resources["EmergencyDark"];
+        public System.Drawing.Color LightGrey => (Color)Application.Current.Resources["LightGrey"];
+        public System.Drawing.Color DarkGrey => (Color)Application.Current.Resources["DarkGrey"];
+        public System.Drawing.Color LightBlue => (Color)Application.Current.Resources["LightBlue"];
+        public System.Drawing.Color DarkBlue => (Color)Application.Current.Resources["DarkBlue"];
+        public System.Drawing.Color LightRed => (Color)Application.Current.Resources["LightRed"];
+        public System.Drawing.Color DarkRed => (Color)Application.Current.Resources["DarkRed"];
 
-        public System.Drawing.Color LightGreen => (System.Drawing.Color)(Color)Application.Current.Resources["LightGreen"];
-        public System.Drawing.Color DarkGreen => (System.Drawing.Color)(Color)Application.Current.Resources["DarkGreen"];
+        public System.Drawing.Color LightGreen => (Color)Application.Current.Resources["LightGreen"];
+        public System.Drawing.Color DarkGreen => (Color)Application.Current.Resources["DarkGreen"];
 
-        public System.Drawing.Color Orange => (System.Drawing.Color)(Color)Application.Current.Resources["Orange"];
+        public System.Drawing.Color Orange => (Color)Application.Current.Resources["Orange"];
     }
 }

@@ -17,17 +17,17 @@ namespace RemoteApp.Forms.Services
         private readonly Dictionary<ViewId, Func<Page>> _modalLookup = new Dictionary<ViewId, Func<Page>>();
 
         /// <summary>
-        /// A missing root page throws. A name that was never registered completes without
+        /// A missing root page throws. A view id that was never registered completes without
         /// navigating.
         /// </summary>
-        public Task NavigateModal(ViewId name)
+        public Task NavigateModal(ViewId viewId)
         {
             if (_rootPage == null)
             {
                 throw new InvalidOperationException("Cannot navigate because no root page is set");
             }
 
-            if (_modalLookup.TryGetValue(name, out var viewGetter))
+            if (_modalLookup.TryGetValue(viewId, out var viewGetter))
             {
                 // The page factory runs on the main thread at each push.
                 return MainThread.InvokeOnMainThreadAsync(() => _rootPage.Navigation.PushModalAsync(viewGetter(), false));
@@ -59,16 +59,16 @@ namespace RemoteApp.Forms.Services
             _rootPage = navigableElement;
         }
 
-        public void RegisterModal(ViewId name, Func<Page> viewGetter)
+        public void RegisterModal(ViewId viewId, Func<Page> viewGetter)
         {
-            // The first registration for a name wins, and later ones are ignored.
-            if(!_modalLookup.ContainsKey(name))
+            // The first registration for a view id wins, and later ones are ignored.
+            if(!_modalLookup.ContainsKey(viewId))
             {
-                _modalLookup.Add(name, viewGetter);
+                _modalLookup.Add(viewId, viewGetter);
             }
         }
 
-        public Task Navigate(ViewId viewName)
+        public Task Navigate(ViewId viewId)
         {
             return Task.CompletedTask;
         }

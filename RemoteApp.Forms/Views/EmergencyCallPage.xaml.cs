@@ -55,7 +55,7 @@ namespace RemoteApp.Forms.Views
         {
             // Runs on every size change, so the inset is reapplied after rotation.
             base.OnSizeAllocated(width, height);
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 // Only the bottom inset is applied, so the push-to-talk area clears the home
                 // indicator; top, left and right padding keep their current values.

@@ -60,7 +60,7 @@ namespace RemoteApp.Forms.Views
         {
             base.OnSizeAllocated(width, height);
 
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 var safeInsets = this.On<Xamarin.Forms.PlatformConfiguration.iOS>().SafeAreaInsets();
 
