@@ -43,7 +43,7 @@ namespace RemoteApp.Forms.Droid {
             LoadApplication(new App(injection => AndroidInjection.RegisterTypes(injection, this)));
 
             // Request permission to be able to run service in foreground
-            if ((int) Build.VERSION.SdkInt >= 23) {
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.M) {
                 var packageName = PackageName;
                 var pm = (PowerManager) GetSystemService(Context.PowerService);
                 // On API 23+, while the app is not exempt from battery optimization, every
@@ -59,7 +59,7 @@ namespace RemoteApp.Forms.Droid {
             _startServiceIntent = new Intent(this, typeof(ForegroundOperationService));
             // Only the start intent carries an action; the stop intent is used only with
             // StopService, which targets the service class.
-            _startServiceIntent.SetAction("com.dorsazo.unifiedvehicle.ForegroundOperationService.action.START_SERVICE");
+            _startServiceIntent.SetAction(ForegroundOperationService.StartActionKey);
             _stopServiceIntent = new Intent(this, typeof(ForegroundOperationService));
         }
 
@@ -88,7 +88,7 @@ namespace RemoteApp.Forms.Droid {
                 _pttOverRtp.CallState != CallState.NotConnected &&
                 IsScreenLocked()) {
                 // Unlocking the screen if it is locked.
-                if ((int) Build.VERSION.SdkInt >= 26) {
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O) {
                     SetShowWhenLocked(true);
                     SetTurnScreenOn(true);
                     var keyguardManager = (KeyguardManager) GetSystemService(KeyguardService);
@@ -111,7 +111,7 @@ namespace RemoteApp.Forms.Droid {
             }
 
             // Turn on screen in case it is off.
-            ToggleScreenOn();
+            TurnScreenOn();
         }
         
         /// <summary>
@@ -129,7 +129,7 @@ namespace RemoteApp.Forms.Droid {
             Finish();
             
             // Clear flags from OnStart
-            if ((int) Build.VERSION.SdkInt >= 26) {
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O) {
                 SetShowWhenLocked(false);
                 SetTurnScreenOn(false);
             } else {
@@ -174,7 +174,7 @@ namespace RemoteApp.Forms.Droid {
         private void StartForegroundOperationService() {
             // From API 26 a service started this way must call StartForeground soon after it
             // starts.
-            if ((int) Build.VERSION.SdkInt >= 26) {
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O) {
                 StartForegroundService(_startServiceIntent);
             } else {
                 StartService(_startServiceIntent);
@@ -189,7 +189,7 @@ namespace RemoteApp.Forms.Droid {
             return keyguardManager.IsKeyguardLocked;
         }
 
-        private void ToggleScreenOn() {
+        private void TurnScreenOn() {
             var powerManager = ApplicationContext.GetSystemService(PowerService) as PowerManager;
             var isScreenOn = powerManager.IsInteractive;
             if (isScreenOn) {

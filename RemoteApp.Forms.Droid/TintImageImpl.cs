@@ -24,8 +24,8 @@ namespace RemoteApp.Forms.Droid
             }
 
             // SrcIn keeps the image's alpha, recolouring each visible pixel.
-            var imgMatrix = new PorterDuffColorFilter(effect.TintColor.ToAndroid(), PorterDuff.Mode.SrcIn);
-            image.SetColorFilter(imgMatrix);
+            var colorFilter = new PorterDuffColorFilter(effect.TintColor.ToAndroid(), PorterDuff.Mode.SrcIn);
+            image.SetColorFilter(colorFilter);
         }
 
         protected override void OnDetached()

@@ -21,12 +21,11 @@ namespace RemoteApp.Forms.Droid.Services
     /// Runs in the foreground so the partial wake lock and Wi-Fi lock keep the phone reachable for
     /// incoming calls while the app is in the background.
     /// </summary>
-    [Service(Name = "com.dorsazo.unifiedvehicle.ForegroundOperationService")]
+    [Service(Name = ServiceName)]
     public class ForegroundOperationService : Service
     {
         /// <summary>
-        /// Must match the Name in the Service attribute, since callers build intents from this
-        /// constant.
+        /// The Name in the Service attribute, so callers can build intents from this constant.
         /// </summary>
         public const string ServiceName = "com.dorsazo.unifiedvehicle.ForegroundOperationService";
         public const string StartActionKey = "com.dorsazo.unifiedvehicle.ForegroundOperationService.action.START_SERVICE";
@@ -275,10 +274,9 @@ namespace RemoteApp.Forms.Droid.Services
 
         private NotificationChannel CreateBackgroundNotificationChannel()
         {
-            Java.Lang.String n = new Java.Lang.String(BackgroundChannelName);
             var channel = new NotificationChannel(
                 BackgroundChannelId,
-                n,
+                new Java.Lang.String(BackgroundChannelName),
                 NotificationImportance.Default)
             {
                 Description = BackgroundChannelDescription
@@ -292,10 +290,9 @@ namespace RemoteApp.Forms.Droid.Services
 
         private NotificationChannel CreateIncomingCallChannel()
         {
-            Java.Lang.String n = new Java.Lang.String(IncomingCallChannelName);
             var channel = new NotificationChannel(
                 IncomingCallChannelId,
-                n,
+                new Java.Lang.String(IncomingCallChannelName),
                 NotificationImportance.High)
             {
                 Description = IncomingCallChannelDescription
@@ -348,7 +345,7 @@ namespace RemoteApp.Forms.Droid.Services
         /// Copies src onto a fully transparent ARGB_8888 bitmap of the same size, painted with the
         /// given alpha (0 to 255).
         /// </summary>
-        private Bitmap MakeTransparent(Bitmap src, int value)
+        private Bitmap MakeTransparent(Bitmap src, int alpha)
         {
             int width = src.Width;
             int height = src.Height;
@@ -356,7 +353,7 @@ namespace RemoteApp.Forms.Droid.Services
             Canvas canvas = new Canvas(transBitmap);
             canvas.DrawARGB(0, 0, 0, 0);
             Paint paint = new Paint();
-            paint.Alpha = value;
+            paint.Alpha = alpha;
             canvas.DrawBitmap(src, 0, 0, paint);
             return transBitmap;
         }
